@@ -3,7 +3,7 @@ using System.ComponentModel.Composition;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using GitHub.Evvira.Diagnostics;
+using static GitHub.Evvira.Diagnostics;
 
 namespace GitHub.Evvira
 {

@@ -565,7 +565,7 @@ namespace GitHub.Evvira
             }
             else if (e.PropertyName == nameof(IEvviraSettings.IsExtensionEnabled) ||
                      e.PropertyName == nameof(IEvviraSettings.IsEnabledForSolution) ||
-                     e.PropertyName.StartsWith($"{nameof(IEvviraSettings.IsEnabled)}."))
+                     e.PropertyName.StartsWith("IsEnabled."))
             {
                 ThreadHelper.JoinableTaskFactory.Run(() => UpdateDocumentTrackingAsync());
             }

@@ -1,5 +1,5 @@
 using System;
-using GitHub.Evvira.Diagnostics;
+using static GitHub.Evvira.Diagnostics;
 using Microsoft.VisualStudio.ComponentModelHost;
 using Microsoft.VisualStudio.Commanding;
 using Microsoft.VisualStudio.Shell;

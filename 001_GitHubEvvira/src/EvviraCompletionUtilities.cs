@@ -1,4 +1,4 @@
-using GitHub.Evvira.Diagnostics;
+using static GitHub.Evvira.Diagnostics;
 using Microsoft.VisualStudio.Language.Proposals;
 using Microsoft.VisualStudio.Text;
 using System;

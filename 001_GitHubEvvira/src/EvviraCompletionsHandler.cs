@@ -1,4 +1,4 @@
-using GitHub.Evvira.Diagnostics;
+using static GitHub.Evvira.Diagnostics;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;

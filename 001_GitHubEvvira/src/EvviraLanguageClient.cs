@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 using ITextDocument = Microsoft.VisualStudio.Text.ITextDocument;
 using Microsoft.VisualStudio;

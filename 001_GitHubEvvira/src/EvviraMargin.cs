@@ -3,7 +3,7 @@ namespace GitHub.Evvira
     using System;
     using System.ComponentModel;
     using System.Threading.Tasks;
-    using ThisAssembly = GitHub.ThisAssembly;
+    using ThisAssembly = global::ThisAssembly;
     using Microsoft.VisualStudio.Shell;
     using Microsoft.VisualStudio.Text;
     using Microsoft.VisualStudio.Text.Editor;

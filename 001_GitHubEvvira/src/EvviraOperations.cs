@@ -58,6 +58,7 @@ namespace GitHub.Evvira
     public delegate void AuthStatusChanged(object sender, AuthStatus? newValue);
     public delegate void AgentStatusChanged(object sender, AgentStatus newValue);
     public delegate void HasInitializationStartedChanged(object sender, bool newValue);
+    public delegate void IsLspInitializedChanged(object sender, bool newValue);
 
     public enum AlreadySignedInWithDeviceFlowOption
     {

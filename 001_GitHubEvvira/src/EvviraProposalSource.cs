@@ -153,7 +153,7 @@ namespace GitHub.Evvira
 
         private async Task<CompletionsResult> RequestRemoteCompletionsAsync(AgentDocument document, VirtualSnapshotPoint caret, CompletionState completionState, CancellationToken cancellationToken)
         {
-            Diagnostics.Reporting.ReportVerboseStatus(() => "RequestProposalsAsync", startsDuration: true);
+            Diagnostics.Reporting.ReportVerboseStatus(() => "RequestProposalsAsync");
             using var _ = Diagnostics.Reporting.ReportDuration("RequestProposalsAsync");
 
             // The flag is read and reset to false in one step, so a sign-in requirement set on the
@@ -250,7 +250,7 @@ namespace GitHub.Evvira
 
             RefreshOptions();
 
-            Diagnostics.Reporting.ReportVerboseStatus(() => "RequestProposalsAsync", startsDuration: true);
+            Diagnostics.Reporting.ReportVerboseStatus(() => "RequestProposalsAsync");
             using var _ = Diagnostics.Reporting.ReportDuration("RequestProposalsAsync");
 
             ThreadHelper.CheckAccess();
@@ -300,7 +300,7 @@ namespace GitHub.Evvira
             var evviraStatus = await _factory.ClientManager.CurrentSignInResultAsync();
             if (evviraStatus == null ||
                     evviraStatus.Cancelled ||
-                    evviraStatus.Status != SignInStatus.Ok)
+                    evviraStatus.Status != AuthStatus.OK)
             {
                 return false;
             }
@@ -363,16 +363,16 @@ namespace GitHub.Evvira
 
                 var proposal = CompletionAndProposal.TryCreateProposal(
                     completions[i],
-                    potentialError: null,
-                    proposedEdit: new[] { new ProposedEdit(new SnapshotSpan(forInsertionAt.End, 0), completions[i].DisplayText[insertionStart..]) },
+                    description: null,
+                    edits: new[] { new ProposedEdit(new SnapshotSpan(forInsertionAt.End, 0), completions[i].DisplayText[insertionStart..]) },
                     caret,
                     completionState,
                     GetProposalFlags(language.IsBraceSimulationSupported, isPanelCompletion, language.IsIntelliSenseDisabled),
-                    badKey: null,
-                    id: ProposalIdPrefix + completions[i].Uuid,
-                    tags: null,
-                    optionalReason: null,
-                    optionalReasonUri: null
+                    commitAction: null,
+                    proposalId: ProposalIdPrefix + completions[i].Uuid,
+                    acceptText: null,
+                    nextText: null,
+                    scope: null
                 );
 
                 if (proposal is not null && !completionProposals.Any(p => p.IsDuplicateOf(proposal)))
@@ -412,10 +412,10 @@ namespace GitHub.Evvira
         private static ProposalFlags GetProposalFlags(bool isBraceSimulationSupported, bool isPanelCompletion, bool isIntelliSenseDisabled)
         {
             return (isBraceSimulationSupported && !isPanelCompletion)
-                            ? (isIntelliSenseDisabled ? ProposalFlags.BraceSimulation | ProposalFlags.BraceCompletionStandalone | _disableInIntelliSense
-                                                    : ProposalFlags.BraceSimulation | ProposalFlags.BraceCompletionStandalone)
-                            : (isIntelliSenseDisabled ? ProposalFlags.BraceCompletionStandalone | _disableInIntelliSense
-                                                    : ProposalFlags.BraceCompletionStandalone);
+                            ? (isIntelliSenseDisabled ? ProposalFlags.SimulateBraceCompletion | ProposalFlags.MoveCaretToEnd | _disableInIntelliSense
+                                                    : ProposalFlags.SimulateBraceCompletion | ProposalFlags.MoveCaretToEnd)
+                            : (isIntelliSenseDisabled ? ProposalFlags.MoveCaretToEnd | _disableInIntelliSense
+                                                    : ProposalFlags.MoveCaretToEnd);
         }
 
         private AgentDocument CreateDocument(VirtualSnapshotPoint caret, CompletionState completionState = null, bool updateSnapshot = false, string tooltipSignature = null)

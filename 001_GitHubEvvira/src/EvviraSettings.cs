@@ -10,8 +10,9 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using GitHub.Evvira.Diagnostics;
+using static GitHub.Evvira.Diagnostics;
 using Microsoft;
+using Microsoft.Internal.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Settings;
 using Microsoft.VisualStudio.Shell;
@@ -477,7 +478,7 @@ namespace GitHub.Evvira
         int IVsPersistSolutionOpts.WriteUserOptions(Microsoft.VisualStudio.OLE.Interop.IStream pOptionsStream, string pszKey)
         {
             using (var stream = new Microsoft.Internal.VisualStudio.Shell.DataStreamFromComStream(pOptionsStream))
-            using (var writer = new VersionedBinaryWriter(stream, Encoding.Unicode))
+            using (var writer = new VersionedBinaryWriter(stream, Encoding.Unicode, leaveOpen: true))
             {
                 if (pszKey == EvviraEnabledUserOptionKey)
                 {
@@ -492,7 +493,7 @@ namespace GitHub.Evvira
         int IVsPersistSolutionOpts.ReadUserOptions(Microsoft.VisualStudio.OLE.Interop.IStream pOptionsStream, string pszKey)
         {
             using (var stream = new Microsoft.Internal.VisualStudio.Shell.DataStreamFromComStream(pOptionsStream))
-            using (var reader = new VersionedBinaryReader(stream, Encoding.Unicode))
+            using (var reader = new VersionedBinaryReader(stream, Encoding.Unicode, leaveOpen: true))
             {
                 if (pszKey == EvviraEnabledUserOptionKey)
                 {

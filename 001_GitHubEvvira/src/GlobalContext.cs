@@ -1,6 +1,6 @@
 using System.ComponentModel.Composition;
 
-using GitHub.Evvira.Diagnostics;
+using static GitHub.Evvira.Diagnostics;
 
 namespace GitHub.Evvira;
 

@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using GitHub.Evvira.Authentication.ContactUs;
-using GitHub.Evvira.Diagnostics;
+using static GitHub.Evvira.Diagnostics;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Language.Proposals;
 using Microsoft.VisualStudio.Language.Suggestions;
@@ -36,7 +36,7 @@ namespace GitHub.Evvira
         {
             // The tip is shown when the shortcut was never pressed or was last pressed more than 7
             // days ago; for example, 8 days ago shows it and 6 days ago hides it.
-            TipStyle = TipStyleShouldAlwaysShowTip(lastPressedShortcutDate) ? TipStyle.AlwaysShow : TipStyle.NeverShow;
+            TipStyle = TipStyleShouldAlwaysShowTip(lastPressedShortcutDate) ? TipStyle.AlwaysShowTip : TipStyle.NeverShowTip;
         }
 
         internal static bool TipStyleShouldAlwaysShowTip(DateTimeOffset? lastPressedShortcutDate)
@@ -68,7 +68,7 @@ namespace GitHub.Evvira
             // with no session this completes at once.
             if (Interlocked.Exchange(ref this._session, null) is { } session)
             {
-                return session.DismissAsync(ReasonForDismiss.ReplacedByOtherProposal, VsShellUtilities.ShutdownToken);
+                return session.DismissAsync(ReasonForDismiss.DismissedBySession, VsShellUtilities.ShutdownToken);
             }
             return Task.CompletedTask;
         }
@@ -159,7 +159,7 @@ namespace GitHub.Evvira
 
         public override TipStyle TipStyle { get; }
 
-        public override EditDisplayStyle EditStyle => EditDisplayStyle.Normal | EditDisplayStyle.HighlightEdit;
+        public override EditDisplayStyle EditStyle => EditDisplayStyle.GrayText | EditDisplayStyle.ExtentHighlight;
 
         public override bool HasMultipleSuggestions => this.Proposals.Count > 1;
 
@@ -203,9 +203,9 @@ namespace GitHub.Evvira
         public override async Task OnProposalUpdatedAsync(SuggestionSessionBase session, ProposalBase originalProposal, ProposalBase currentProposal, Microsoft.VisualStudio.Language.Suggestions.ReasonForUpdate reason, VirtualSnapshotPoint caret, CompletionState completionState, CancellationToken cancel)
         {
             // Moving the selection with the keyboard ends the suggestion.
-            if (reason.HasFlag(Microsoft.VisualStudio.Language.Suggestions.ReasonForUpdate.SelectionChangedFromKeyboard))
+            if (reason.HasFlag(Microsoft.VisualStudio.Language.Suggestions.ReasonForUpdate.DivergedAfterCompletionChange))
             {
-                await session.DismissAsync(reason, cancel);
+                await session.DismissAsync(ReasonForDismiss.DismissedAfterCompletionChange, cancel);
             }
         }
     }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using GitHub.Evvira.Diagnostics;
+using static GitHub.Evvira.Diagnostics;
 using GitHub.Evvira.Logging;
 using Microsoft.VisualStudio.Language.Suggestions;
 using Microsoft.VisualStudio.OLE.Interop;
@@ -80,7 +80,7 @@ namespace GitHub.Evvira
                 Language language = LanguageMapper.GetLanguage(View.TextBuffer.ContentType, new ViewInfo(View, TextDocumentFactoryService).FileExtension);
                 // Proposals are anchored at the caret as it is when the update runs, with an empty
                 // span, and this is the first attempt.
-                var proposals = EvviraProposalSourceProvider.ProposalsFromCompletions(completions, View.Caret.Position.VirtualBufferPosition, new SnapshotSpan(View.Caret.Position.BufferPosition, 0), promptKind: null, language: language, attemptNumber: 0, filterCompletions: true);
+                var proposals = EvviraProposalSource.ProposalsFromCompletions(completions, View.Caret.Position.VirtualBufferPosition, new SnapshotSpan(View.Caret.Position.BufferPosition, 0), completionState: null, language: language, start: 0, isPanelCompletion: true);
                 _suggestion.UpdateProposals(proposals);
             }
         }

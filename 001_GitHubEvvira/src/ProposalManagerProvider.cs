@@ -92,7 +92,7 @@ namespace GitHub.Evvira
                     value = true;
                 }
             }
-            else if (scenario == ProposalScenario.Deletion)
+            else if (scenario == ProposalScenario.Backspace)
             {
             }
             else

@@ -1,5 +1,29 @@
 internal class ThisAssembly
 {
+    /// <summary>
+    /// Written by hand: the generator that fills this in from the build is not available.
+    /// </summary>
+    public const string AssemblyFileVersion = Project.Version;
+
+    /// <summary>
+    /// User-facing texts, read as constants so status and error reports need no resource lookup.
+    /// </summary>
+    public static class Strings
+    {
+        public const string DefaultTitle = "GitHub Evvira";
+
+        public static class Auth
+        {
+            public const string OK = "GitHub Evvira: signed in";
+            public const string NotAuthorized = "GitHub Evvira: this account is not authorized to use GitHub Evvira";
+        }
+
+        public static class LSP
+        {
+            public const string Failed = "GitHub Evvira failed to start its agent";
+        }
+    }
+
     [System.CodeDom.Compiler.GeneratedCode("ThisAssembly.Project", "1.2.12")]
     public static class Project
     {

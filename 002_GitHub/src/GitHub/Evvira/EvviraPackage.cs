@@ -233,7 +233,7 @@ namespace GitHub.Evvira
             // Sign-in runs in the background; the telemetry call below does not wait for it to
             // finish.
             CreateEvviraService(false, true);
-            var param = new TelemetryNewGitHubLoginParam(AuthSource.MenuCommand.ToString(), AuthType.Browser.ToString());
+            var param = new TelemetryNewGitHubLoginParam(AuthSource.menu.ToString(), AuthType.editorAuth.ToString());
             ThreadHelper.JoinableTaskFactory.RunAsync(async () =>
             {
                 await _clientManager.TelemetryNewGitHubLoginAsync(param);
@@ -263,7 +263,7 @@ namespace GitHub.Evvira
         {
             Diagnostics.Reporting.ReportVerboseStatus(() => "Creating evvira service inside SignInWithDeviceFlow", false, false);
             CreateEvviraService(true, true);
-            var param = new TelemetryNewGitHubLoginParam(AuthSource.MenuCommand.ToString(), AuthType.DeviceFlow.ToString());
+            var param = new TelemetryNewGitHubLoginParam(AuthSource.menu.ToString(), AuthType.deviceFlow.ToString());
             ThreadHelper.JoinableTaskFactory.RunAsync(async () =>
             {
                 await _clientManager.TelemetryNewGitHubLoginAsync(param);

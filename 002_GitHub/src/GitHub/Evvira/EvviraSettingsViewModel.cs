@@ -33,7 +33,7 @@ namespace GitHub.Evvira
         [Category("Fomatting")]
         [DisplayName("Format")]
         [Description("How to format an accepted suggestion")]
-        [DefaultValue(FormatOption.OnlyComments)]
+        [DefaultValue(FormatOption.Selection)]
         public FormatOption FormatSuggestion { get; set; }
 
         [Category("General")]

@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
-using GitHub.Evvira.Diagnostics;
+using static GitHub.Evvira.Diagnostics;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.ComponentModelHost;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -467,7 +467,7 @@ namespace GitHub.Evvira
                 }
                 catch (Exception e)
                 {
-                    Reporting.ReportVerboseStatus(() => e.ToString(), reportImmediately: false, interruptWindow: false);
+                    Reporting.ReportVerboseStatus(() => e.ToString());
                 }
             }
             Solutions.Clear();

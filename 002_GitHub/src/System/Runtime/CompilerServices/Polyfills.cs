@@ -1,6 +1,13 @@
 namespace System.Runtime.CompilerServices
 {
     /// <summary>
+    /// Lets records and init-only setters compile for .NET Framework, which lacks this marker.
+    /// </summary>
+    internal static class IsExternalInit
+    {
+    }
+
+    /// <summary>
     /// Copies a Range slice of an array and keeps the source array's runtime element type in the
     /// copy.
     /// </summary>
@@ -64,5 +71,101 @@ namespace System.Diagnostics.CodeAnalysis
     [AttributeUsage(AttributeTargets.Method, Inherited = false)]
     internal sealed class DoesNotReturnAttribute : Attribute
     {
+    }
+
+    [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
+    internal sealed class NotNullWhenAttribute : Attribute
+    {
+        public NotNullWhenAttribute(bool returnValue) => ReturnValue = returnValue;
+
+        public bool ReturnValue { get; }
+    }
+}
+
+namespace System
+{
+    /// <summary>
+    /// A position counted from the start, or from the end when IsFromEnd is set (^1 is the last
+    /// element).
+    /// </summary>
+    internal readonly struct Index
+    {
+        private readonly int _value;
+
+        public Index(int value, bool fromEnd = false)
+        {
+            if (value < 0)
+            {
+                throw new ArgumentOutOfRangeException(nameof(value));
+            }
+
+            // The complement marks a from-end index while keeping the stored value non-negative.
+            _value = fromEnd ? ~value : value;
+        }
+
+        public static Index Start => new Index(0);
+
+        public static Index End => new Index(0, fromEnd: true);
+
+        public int Value => _value < 0 ? ~_value : _value;
+
+        public bool IsFromEnd => _value < 0;
+
+        public static Index FromStart(int value) => new Index(value);
+
+        public static Index FromEnd(int value) => new Index(value, fromEnd: true);
+
+        public int GetOffset(int length) => IsFromEnd ? length - Value : Value;
+
+        public static implicit operator Index(int value) => FromStart(value);
+    }
+
+    /// <summary>
+    /// A start and end Index; the end is exclusive, so 1..3 covers two elements.
+    /// </summary>
+    internal readonly struct Range
+    {
+        public Range(Index start, Index end)
+        {
+            Start = start;
+            End = end;
+        }
+
+        public Index Start { get; }
+
+        public Index End { get; }
+
+        public static Range All => new Range(Index.Start, Index.End);
+
+        public static Range StartAt(Index start) => new Range(start, Index.End);
+
+        public static Range EndAt(Index end) => new Range(Index.Start, end);
+
+        public (int Offset, int Length) GetOffsetAndLength(int length)
+        {
+            int start = Start.GetOffset(length);
+            int end = End.GetOffset(length);
+            if ((uint)end > (uint)length || (uint)start > (uint)end)
+            {
+                throw new ArgumentOutOfRangeException(nameof(length));
+            }
+
+            return (start, end - start);
+        }
+    }
+}
+
+namespace System.Collections.Generic
+{
+    internal static class KeyValuePairExtensions
+    {
+        /// <summary>
+        /// Lets foreach take a dictionary entry apart as (key, value).
+        /// </summary>
+        public static void Deconstruct<TKey, TValue>(this KeyValuePair<TKey, TValue> pair, out TKey key, out TValue value)
+        {
+            key = pair.Key;
+            value = pair.Value;
+        }
     }
 }

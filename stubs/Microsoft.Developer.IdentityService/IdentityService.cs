@@ -1,0 +1,151 @@
+// Stand-in for Visual Studio's account store (Microsoft.Developer.IdentityService), which only the
+// IDE holds. A plain in-memory store that starts empty, so the editor-account sign-in finds no
+// account and offers to add one; inside Visual Studio the real assembly loads instead.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.Developer.IdentityService.AccountProvider;
+using Microsoft.Developer.IdentityService.StorageService;
+
+namespace Microsoft.Developer.IdentityService
+{
+    public class AccountDisplayInfo
+    {
+        public AccountDisplayInfo(string userName)
+        {
+            UserName = userName;
+        }
+
+        public string UserName { get; }
+    }
+
+    public class Account
+    {
+        public Account(string uniqueId, Guid providerId, AccountDisplayInfo displayInfo, IDictionary<string, string> properties)
+        {
+            UniqueId = uniqueId;
+            ProviderId = providerId;
+            DisplayInfo = displayInfo;
+            Properties = properties;
+        }
+
+        public string UniqueId { get; }
+
+        public Guid ProviderId { get; }
+
+        public AccountDisplayInfo DisplayInfo { get; }
+
+        public IDictionary<string, string> Properties { get; }
+    }
+
+    public static class AccountExtensions
+    {
+        public static bool IsGithubAccount(this Account account) => account.ProviderId == GithubAccountProviderAccountProperties.AccountProviderIdentifier;
+    }
+
+    public sealed class AccountManager
+    {
+        private readonly InMemoryStorageServiceClient _store = new InMemoryStorageServiceClient();
+
+        public static AccountManager Instance { get; } = new AccountManager();
+
+        public Task<IStorageServiceClient> GetStoreAsync() => Task.FromResult<IStorageServiceClient>(_store);
+
+        /// <summary>
+        /// No account provider is installed here, so no token can be acquired.
+        /// </summary>
+        public Task<object> GetProviderAsync(Account account) => Task.FromResult<object>(null);
+    }
+
+    internal class InMemoryStorageServiceClient : IFilteringStorageServiceClient
+    {
+        private readonly Dictionary<string, (Account Account, bool IsValid)> _accounts = new Dictionary<string, (Account, bool)>();
+
+        public event EventHandler<AccountStoreChangedEventArgs> StoreChanged;
+
+        public Collection<Guid> EnabledProviders { get; set; } = new Collection<Guid>();
+
+        public Task<IEnumerable<Account>> GetAllAccountsAsync()
+        {
+            lock (_accounts)
+            {
+                return Task.FromResult<IEnumerable<Account>>(_accounts.Values
+                    .Select(a => a.Account)
+                    .Where(a => EnabledProviders.Count == 0 || EnabledProviders.Contains(a.ProviderId))
+                    .ToList());
+            }
+        }
+
+        public Task UpdateStateAsync(Account account, bool isValid)
+        {
+            lock (_accounts)
+            {
+                if (!_accounts.ContainsKey(account.UniqueId))
+                {
+                    return Task.CompletedTask;
+                }
+
+                _accounts[account.UniqueId] = (account, isValid);
+            }
+
+            StoreChanged?.Invoke(this, new AccountStoreChangedEventArgs(new Account[0], new Account[0], new[] { account }));
+            return Task.CompletedTask;
+        }
+    }
+}
+
+namespace Microsoft.Developer.IdentityService.AccountProvider
+{
+    public static class GithubAccountProviderAccountProperties
+    {
+        public static readonly Guid AccountProviderIdentifier = new Guid("8C8F2E12-1E25-4A4F-9C9B-0E3F4C2B6A11");
+
+        private const string ScopesProperty = "Scopes";
+
+        public static bool TryGetScopes(Account account, out string[] scopes)
+        {
+            scopes = account.Properties.TryGetValue(ScopesProperty, out var value) ? value.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries) : null;
+            return scopes != null;
+        }
+    }
+
+    public interface IGithubAccountProviderClient
+    {
+        Task<string> AcquireTokenFromCredentialStoreAsync(Account account);
+    }
+}
+
+namespace Microsoft.Developer.IdentityService.StorageService
+{
+    public class AccountStoreChangedEventArgs : EventArgs
+    {
+        public AccountStoreChangedEventArgs(Account[] addedAccounts, Account[] removedAccounts, Account[] modifiedAccounts)
+        {
+            AddedAccounts = addedAccounts;
+            RemovedAccounts = removedAccounts;
+            ModifiedAccounts = modifiedAccounts;
+        }
+
+        public Account[] AddedAccounts { get; }
+
+        public Account[] RemovedAccounts { get; }
+
+        public Account[] ModifiedAccounts { get; }
+    }
+
+    public interface IStorageServiceClient
+    {
+        event EventHandler<AccountStoreChangedEventArgs> StoreChanged;
+
+        Task<IEnumerable<Account>> GetAllAccountsAsync();
+
+        Task UpdateStateAsync(Account account, bool isValid);
+    }
+
+    public interface IFilteringStorageServiceClient : IStorageServiceClient
+    {
+        Collection<Guid> EnabledProviders { get; set; }
+    }
+}
