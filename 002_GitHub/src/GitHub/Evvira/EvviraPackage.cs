@@ -64,6 +64,10 @@ namespace GitHub.Evvira
 
                 _commandsViewModel = _components.GetService<EvviraCommandsViewModel>();
 
+                // Nothing imports the notification manager; asking for it once creates it, and it
+                // then shows the agent's errors for the rest of the session.
+                _components.GetService<EvviraNotificationManager>();
+
                 object menuService = await GetServiceAsync(typeof(IMenuCommandService));
                 // Commands are added only when the service is an OleMenuCommandService; otherwise
                 // the package loads without them.
@@ -78,6 +82,7 @@ namespace GitHub.Evvira
                     commandService.AddCommand(new OleMenuCommand(OnExecuteCommand, null, OnQueryStatusCommand, Constants.Commands.ToggleLanguageCommand));
                     commandService.AddCommand(new OleMenuCommand(OnExecuteCommand, null, OnQueryStatusCommand, Constants.Commands.TriggerInlineSuggestionCommand));
                     commandService.AddCommand(new OleMenuCommand(OnExecuteCommand, null, OnQueryStatusCommand, Constants.Commands.OpenEvvira));
+                    commandService.AddCommand(new OleMenuCommand(OpenSettings, Constants.Commands.SettingsCommand));
                 }
 
                 LogStartup();
