@@ -1,3 +1,4 @@
+using System.IO;
 using Microsoft.CodeAnalysis;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
@@ -29,11 +30,8 @@ namespace GitHub.Evvira.Tests
             var withFile = new TextModel("x").Buffer;
             var projection = new Mock<IProjectionBuffer>();
             projection.SetupGet(p => p.SourceBuffers).Returns(new[] { new TextModel("y").Buffer, withFile });
-            var document = new Mock<ITextDocument>();
-            document.SetupGet(d => d.FilePath).Returns("/missing/folder/Form.VB");
             var factory = new Mock<ITextDocumentFactoryService>();
-            var found = document.Object;
-            factory.Setup(f => f.TryGetTextDocument(withFile, out found)).Returns(true);
+            Document(factory, withFile, "/missing/folder/Form.VB");
 
             var fileView = View(withFile, factory.Object);
             var projectionView = View(projection.Object, factory.Object);
@@ -42,9 +40,38 @@ namespace GitHub.Evvira.Tests
             Assert.Equal("VB", fileView.FileExtension);
             Assert.Equal("VB", projectionView.FileExtension);
             Assert.Null(fileLessView.FileExtension);
-            // Neither is a file on disk, so neither goes to the agent.
-            Assert.False(fileView.IsEvviraCompatible);
-            Assert.False(fileLessView.IsEvviraCompatible);
+        }
+
+        [Fact]
+        public void OnlyAViewOfAFileOnDiskIsCompatible()
+        {
+            var onDisk = new TextModel("x").Buffer;
+            var missing = new TextModel("y").Buffer;
+            var factory = new Mock<ITextDocumentFactoryService>();
+            // BufferInfo reads paths the Windows way; on Linux a leading double slash still names
+            // the same file and reads as an absolute path there.
+            var file = Path.GetTempFileName();
+            Document(factory, onDisk, Path.DirectorySeparatorChar == '/' ? "/" + file : file);
+            Document(factory, missing, Path.Combine(Path.GetTempPath(), "missing", "a.cs"));
+
+            try
+            {
+                Assert.True(View(onDisk, factory.Object).IsEvviraCompatible);
+                Assert.False(View(missing, factory.Object).IsEvviraCompatible);
+                Assert.False(View(new TextModel("z").Buffer, factory.Object).IsEvviraCompatible);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        private static void Document(Mock<ITextDocumentFactoryService> factory, ITextBuffer buffer, string filePath)
+        {
+            var document = new Mock<ITextDocument>();
+            document.SetupGet(d => d.FilePath).Returns(filePath);
+            var found = document.Object;
+            factory.Setup(f => f.TryGetTextDocument(buffer, out found)).Returns(true);
         }
 
         private static ViewInfo View(ITextBuffer documentBuffer, ITextDocumentFactoryService factory)
