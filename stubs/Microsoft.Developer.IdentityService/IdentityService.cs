@@ -59,40 +59,22 @@ namespace Microsoft.Developer.IdentityService
         public Task<object> GetProviderAsync(Account account) => Task.FromResult<object>(null);
     }
 
+    /// <summary>
+    /// Nothing adds accounts here, so the store stays empty and never changes.
+    /// </summary>
     internal class InMemoryStorageServiceClient : IFilteringStorageServiceClient
     {
-        private readonly Dictionary<string, (Account Account, bool IsValid)> _accounts = new Dictionary<string, (Account, bool)>();
-
-        public event EventHandler<AccountStoreChangedEventArgs> StoreChanged;
+        public event EventHandler<AccountStoreChangedEventArgs> StoreChanged
+        {
+            add { }
+            remove { }
+        }
 
         public Collection<Guid> EnabledProviders { get; set; } = new Collection<Guid>();
 
-        public Task<IEnumerable<Account>> GetAllAccountsAsync()
-        {
-            lock (_accounts)
-            {
-                return Task.FromResult<IEnumerable<Account>>(_accounts.Values
-                    .Select(a => a.Account)
-                    .Where(a => EnabledProviders.Count == 0 || EnabledProviders.Contains(a.ProviderId))
-                    .ToList());
-            }
-        }
+        public Task<IEnumerable<Account>> GetAllAccountsAsync() => Task.FromResult(Enumerable.Empty<Account>());
 
-        public Task UpdateStateAsync(Account account, bool isValid)
-        {
-            lock (_accounts)
-            {
-                if (!_accounts.ContainsKey(account.UniqueId))
-                {
-                    return Task.CompletedTask;
-                }
-
-                _accounts[account.UniqueId] = (account, isValid);
-            }
-
-            StoreChanged?.Invoke(this, new AccountStoreChangedEventArgs(new Account[0], new Account[0], new[] { account }));
-            return Task.CompletedTask;
-        }
+        public Task UpdateStateAsync(Account account, bool isValid) => Task.CompletedTask;
     }
 }
 
