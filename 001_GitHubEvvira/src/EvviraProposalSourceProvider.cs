@@ -66,7 +66,13 @@ namespace GitHub.Evvira
             {
                 return Task.FromResult<ProposalSourceBase>(view.Properties.GetOrCreateSingletonProperty(
                     typeof(EvviraProposalSource),
-                    () => new EvviraProposalSource(wpfView, document, this, TooltipRetriever)));
+                    () =>
+                    {
+                        // Documents are tracked, and requests answered, only once the agent runs;
+                        // nothing else starts it before the package is loaded.
+                        Notify(() => ClientManager.TryEnsureAgentAsync(), nameof(GetProposalSourceAsync));
+                        return new EvviraProposalSource(wpfView, document, this, TooltipRetriever);
+                    }));
             }
 
             return Task.FromResult<ProposalSourceBase>(null);

@@ -97,7 +97,7 @@ public record Solution(string PanelId, string SolutionId, string Text, Range Ran
 
 public record SolutionsDone(string PanelId, string Status);
 
-public record AuthStatusResponse([property: JsonProperty("status")] AuthStatus Status, [property: JsonProperty("user")] string User = null);
+public record AuthStatusResponse([property: JsonProperty("status")] AuthStatus Status);
 
 /// <summary>
 /// Status is OK when the agent is already signed in; otherwise the user enters UserCode at
@@ -106,9 +106,7 @@ public record AuthStatusResponse([property: JsonProperty("status")] AuthStatus S
 public record SignInResponse(
     [property: JsonProperty("status")] AuthStatus Status,
     [property: JsonProperty("userCode")] string UserCode = null,
-    [property: JsonProperty("verificationUri")] string VerificationUri = null,
-    [property: JsonProperty("expiresIn")] int ExpiresIn = 0,
-    [property: JsonProperty("user")] string User = null);
+    [property: JsonProperty("verificationUri")] string VerificationUri = null);
 
 /// <summary>
 /// Read from the statusNotification name, case-insensitively.

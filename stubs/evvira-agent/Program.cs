@@ -1,7 +1,10 @@
 // Stand-in for the completion agent (service\dist\evvira-agent-win.exe) that the extension starts
 // and talks to over stdio; the real agent is not available. It speaks LSP framing, tracks the
 // documents it is sent, and suggests the rest of a line from other lines of those documents that
-// start with the same text. Sign-in is a plain stand-in: no authorization takes place.
+// start with the same text. Sign-in is a plain stand-in: it identifies the account, then answers
+// NotAuthorized, never OK, since no subscription can be had here; the extension's own check then
+// holds. The completion requests answer for tracked documents without a sign-in check of their own,
+// so the completion logic can be tried directly, behind the extension's check.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,7 +31,6 @@ namespace EvviraAgent
         private readonly Stream _input;
         private readonly Stream _output;
         private readonly Dictionary<string, TrackedDocument> _documents = new Dictionary<string, TrackedDocument>();
-        private readonly HashSet<string> _workspaceFolders = new HashSet<string>();
         /// <summary>
         /// Notifications that must follow the reply to the request that caused them.
         /// </summary>
@@ -63,7 +65,10 @@ namespace EvviraAgent
                 var reply = new JObject { ["jsonrpc"] = "2.0", ["id"] = message["id"] };
                 try
                 {
-                    reply["result"] = OnRequest(method, message["params"]) ?? JValue.CreateNull();
+                    // Service calls come through a proxy with positional arguments: one record in
+                    // an array. The LSP handshake sends a named object.
+                    var args = message["params"] is JArray positional ? positional.FirstOrDefault() : message["params"];
+                    reply["result"] = OnRequest(method, args) ?? JValue.CreateNull();
                 }
                 catch (MissingMethodException)
                 {
@@ -102,12 +107,6 @@ namespace EvviraAgent
                 case "textDocument/didClose":
                     _documents.Remove((string)args["textDocument"]["uri"]);
                     break;
-                case "vs/didAddWorkspaceFolder":
-                    _workspaceFolders.Add((string)args["uri"]);
-                    break;
-                case "vs/didRemoveWorkspaceFolder":
-                    _workspaceFolders.Remove((string)args["uri"]);
-                    break;
             }
         }
 
@@ -125,13 +124,9 @@ namespace EvviraAgent
                 case "checkStatus":
                     return Status();
                 case "signInInitiate":
-                    if (_user != null)
-                    {
-                        return Status();
-                    }
-
+                    // Never OK, so every flow gets a new code.
                     _userCode = $"{_random.Next(0x10000):X4}-{_random.Next(0x10000):X4}";
-                    return new JObject { ["status"] = "NotSignedIn", ["userCode"] = _userCode, ["verificationUri"] = VerificationUri, ["expiresIn"] = 900 };
+                    return new JObject { ["status"] = Status()["status"], ["userCode"] = _userCode, ["verificationUri"] = VerificationUri };
                 case "signInConfirm":
                     if (_userCode != null)
                     {
@@ -169,15 +164,16 @@ namespace EvviraAgent
             }
         }
 
-        private JObject Status() => _user == null
-            ? new JObject { ["status"] = "NotSignedIn" }
-            : new JObject { ["status"] = "OK", ["user"] = _user };
+        /// <summary>
+        /// A signed-in account has no subscription here.
+        /// </summary>
+        private JObject Status() => new JObject { ["status"] = _user == null ? "NotSignedIn" : "NotAuthorized" };
 
         private JObject Completions(JObject doc, bool cycling)
         {
             var completions = new JArray();
             var result = new JObject { ["completions"] = completions };
-            if (!_documents.TryGetValue((string)doc["uri"], out var document) || _user == null)
+            if (!_documents.TryGetValue((string)doc["uri"], out var document))
             {
                 return result;
             }
@@ -198,7 +194,7 @@ namespace EvviraAgent
 
         private JObject PanelCompletions(JObject doc, string panelId)
         {
-            var solutions = _documents.TryGetValue((string)doc["uri"], out var document) && _user != null
+            var solutions = _documents.TryGetValue((string)doc["uri"], out var document)
                 ? Candidates(doc, document).ToList()
                 : new List<JObject>();
             for (var i = 0; i < solutions.Count; i++)
