@@ -13,24 +13,11 @@ namespace Microsoft.Developer.IdentityService
 {
     public class AccountDisplayInfo
     {
-        public AccountDisplayInfo(string userName)
-        {
-            UserName = userName;
-        }
-
         public string UserName { get; }
     }
 
     public class Account
     {
-        public Account(string uniqueId, Guid providerId, AccountDisplayInfo displayInfo, IDictionary<string, string> properties)
-        {
-            UniqueId = uniqueId;
-            ProviderId = providerId;
-            DisplayInfo = displayInfo;
-            Properties = properties;
-        }
-
         public string UniqueId { get; }
 
         public Guid ProviderId { get; }
@@ -103,13 +90,6 @@ namespace Microsoft.Developer.IdentityService.StorageService
 {
     public class AccountStoreChangedEventArgs : EventArgs
     {
-        public AccountStoreChangedEventArgs(Account[] addedAccounts, Account[] removedAccounts, Account[] modifiedAccounts)
-        {
-            AddedAccounts = addedAccounts;
-            RemovedAccounts = removedAccounts;
-            ModifiedAccounts = modifiedAccounts;
-        }
-
         public Account[] AddedAccounts { get; }
 
         public Account[] RemovedAccounts { get; }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.VisualStudio.Language.Suggestions;
 using Microsoft.VisualStudio.Text;
 using Xunit;
@@ -40,7 +41,7 @@ namespace GitHub.Evvira.Tests
         }
 
         [Fact]
-        public void TryGetProposalFindsOnlyTheGivenCompletionAndNothingAfterAnAccept()
+        public async Task TryGetProposalFindsOnlyTheGivenCompletionAndNothingAfterAnAccept()
         {
             var suggestion = SuggestionWithProposals();
             var other = new Completion("d", new Range(new Position(0, 0), new Position(0, 3)), "d", new Position(0, 3), "9");
@@ -48,7 +49,7 @@ namespace GitHub.Evvira.Tests
             Assert.Same(Completions[1], suggestion.TryGetProposal(Completions[1]).Completion);
             Assert.Null(suggestion.TryGetProposal(other));
 
-            suggestion.OnAcceptedAsync(null, null, null, ReasonForAccept.AcceptedByCommand, CancellationToken.None).Wait();
+            await suggestion.OnAcceptedAsync(null, null, null, ReasonForAccept.AcceptedByCommand, CancellationToken.None);
 
             Assert.Empty(suggestion.Proposals);
             Assert.Null(suggestion.TryGetProposal(Completions[1]));

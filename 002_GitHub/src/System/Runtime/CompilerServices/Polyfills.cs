@@ -103,17 +103,11 @@ namespace System
             _value = fromEnd ? ~value : value;
         }
 
-        public static Index Start => new Index(0);
-
-        public static Index End => new Index(0, fromEnd: true);
-
         public int Value => _value < 0 ? ~_value : _value;
 
         public bool IsFromEnd => _value < 0;
 
         public static Index FromStart(int value) => new Index(value);
-
-        public static Index FromEnd(int value) => new Index(value, fromEnd: true);
 
         public int GetOffset(int length) => IsFromEnd ? length - Value : Value;
 
@@ -134,12 +128,6 @@ namespace System
         public Index Start { get; }
 
         public Index End { get; }
-
-        public static Range All => new Range(Index.Start, Index.End);
-
-        public static Range StartAt(Index start) => new Range(start, Index.End);
-
-        public static Range EndAt(Index end) => new Range(Index.Start, end);
 
         public (int Offset, int Length) GetOffsetAndLength(int length)
         {
