@@ -56,7 +56,7 @@ namespace GitHub.Evvira
         private readonly ConcurrentDictionary<string, bool> _langEnabledMap = new ConcurrentDictionary<string, bool>();
         public event PropertyChangedEventHandler PropertyChanged;
         private bool? _isGloballyEnabled;
-        private bool _useCompletionSignatures;
+        private bool? _useCompletionSignatures;
         private bool? _acceptNonTrustedCertificatesAutomatically;
         private FormatOption? _isFormatDocumentEnabled;
         private bool? _signInWithDeviceFlow;
@@ -175,7 +175,7 @@ namespace GitHub.Evvira
 
         public bool UseCompletionSignatures
         {
-            get { return GetValue(ref _useCompletionSignatures, nameof(UseCompletionSignatures), defaultValue: false); }
+            get { return GetValue(ref _useCompletionSignatures, nameof(UseCompletionSignatures), defaultValue: false).Value; }
             set { SetValue(ref _useCompletionSignatures, value, nameof(UseCompletionSignatures), out _); }
         }
 

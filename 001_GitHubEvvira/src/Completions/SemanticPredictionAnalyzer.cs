@@ -91,11 +91,11 @@ namespace GitHub.Evvira.Completions
         {
             // construct a document with modified text to analyze
             var predictionString = completion.Text;
-            // Everything from the cursor to the end of the line is replaced by the suggestion. For
-            // example, with the cursor at 10 and the line ending at 25, the span (10, 15) is
+            // The suggestion is the whole line as it reads with it, so the whole caret line is
+            // replaced. For example, with the line running from 10 to 25, the span (10, 15) is
             // overwritten.
-            var lineLength = position.GetContainingLine().End - position.Position;
-            var remainingLineSpan = new TextSpan(position.Position, lineLength);
+            var lineStart = position.GetContainingLine().Start.Position;
+            var remainingLineSpan = new TextSpan(lineStart, position.GetContainingLine().Length);
 
             // remove the line prefix and the current content
             var newText = code.Replace(remainingLineSpan, predictionString);
@@ -119,7 +119,7 @@ namespace GitHub.Evvira.Completions
             }
 
             // get the diagnostics from the model
-            var predictionSpan = new TextSpan(position.Position, predictionString.Length);
+            var predictionSpan = new TextSpan(lineStart, predictionString.Length);
             cancellationToken.ThrowIfCancellationRequested();
             var diagnostics = semanticModel.GetDiagnostics(null, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();

@@ -505,11 +505,16 @@ namespace GitHub.Evvira
         }
 
         /// <summary>
-        /// This handler is called for every window frame in the shell, not only this one. Any frame
+        /// This handler is called for every window frame in the shell; only this panel's own frame
         /// becoming hidden clears the panel.
         /// </summary>
         void IVsWindowFrameEvents.OnFrameIsVisibleChanged(IVsWindowFrame frame, bool newIsVisible)
         {
+            if (Frame != frame)
+            {
+                return;
+            }
+
             IsVisible = newIsVisible;
             if (!newIsVisible)
             {
