@@ -1,13 +1,6 @@
 namespace System.Runtime.CompilerServices
 {
     /// <summary>
-    /// Lets records and init-only setters compile for .NET Framework, which lacks this marker.
-    /// </summary>
-    internal static class IsExternalInit
-    {
-    }
-
-    /// <summary>
     /// Copies a Range slice of an array and keeps the source array's runtime element type in the
     /// copy.
     /// </summary>
@@ -71,75 +64,6 @@ namespace System.Diagnostics.CodeAnalysis
     [AttributeUsage(AttributeTargets.Method, Inherited = false)]
     internal sealed class DoesNotReturnAttribute : Attribute
     {
-    }
-
-    [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-    internal sealed class NotNullWhenAttribute : Attribute
-    {
-        public NotNullWhenAttribute(bool returnValue) => ReturnValue = returnValue;
-
-        public bool ReturnValue { get; }
-    }
-}
-
-namespace System
-{
-    /// <summary>
-    /// A position counted from the start, or from the end when IsFromEnd is set (^1 is the last
-    /// element).
-    /// </summary>
-    internal readonly struct Index
-    {
-        private readonly int _value;
-
-        public Index(int value, bool fromEnd = false)
-        {
-            if (value < 0)
-            {
-                throw new ArgumentOutOfRangeException(nameof(value));
-            }
-
-            // The complement marks a from-end index while keeping the stored value non-negative.
-            _value = fromEnd ? ~value : value;
-        }
-
-        public int Value => _value < 0 ? ~_value : _value;
-
-        public bool IsFromEnd => _value < 0;
-
-        public static Index FromStart(int value) => new Index(value);
-
-        public int GetOffset(int length) => IsFromEnd ? length - Value : Value;
-
-        public static implicit operator Index(int value) => FromStart(value);
-    }
-
-    /// <summary>
-    /// A start and end Index; the end is exclusive, so 1..3 covers two elements.
-    /// </summary>
-    internal readonly struct Range
-    {
-        public Range(Index start, Index end)
-        {
-            Start = start;
-            End = end;
-        }
-
-        public Index Start { get; }
-
-        public Index End { get; }
-
-        public (int Offset, int Length) GetOffsetAndLength(int length)
-        {
-            int start = Start.GetOffset(length);
-            int end = End.GetOffset(length);
-            if ((uint)end > (uint)length || (uint)start > (uint)end)
-            {
-                throw new ArgumentOutOfRangeException(nameof(length));
-            }
-
-            return (start, end - start);
-        }
     }
 }
 
