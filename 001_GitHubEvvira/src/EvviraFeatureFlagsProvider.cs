@@ -1,6 +1,5 @@
 using GitHub.Evvira.RuntimeInsights;
 using System;
-using System.Collections.Concurrent;
 using System.ComponentModel.Composition;
 using System.Threading.Tasks;
 using Microsoft.VisualStudio.Shell;
@@ -24,8 +23,9 @@ namespace GitHub.Evvira
     }
 
     /// <summary>
-    /// Reads each feature once through IFeatureFlags, under the name "GitHub.Evvira.&lt;feature&gt;",
-    /// so a marker file, environment variable or IDE flag of that name turns it on or off.
+    /// Reads each feature through IFeatureFlags, which keeps its first answer, under the name
+    /// "GitHub.Evvira.&lt;feature&gt;", so a marker file, environment variable or IDE flag of that
+    /// name turns it on or off.
     /// </summary>
     [Export(typeof(IEvviraFeatureFlagsProvider))]
     [PartCreationPolicy(CreationPolicy.Shared)]
@@ -37,7 +37,6 @@ namespace GitHub.Evvira
         private static readonly EvviraFeatures DefaultFeatures = EvviraFeatures.SemanticFiltering;
 
         private readonly IFeatureFlags _featureFlags;
-        private readonly ConcurrentDictionary<EvviraFeatures, bool> _values = new ConcurrentDictionary<EvviraFeatures, bool>();
 
         [ImportingConstructor]
         public EvviraFeatureFlagsProvider(IFeatureFlags featureFlags)
@@ -54,7 +53,7 @@ namespace GitHub.Evvira
             foreach (EvviraFeatures feature in Enum.GetValues(typeof(EvviraFeatures)))
             {
                 if (feature != EvviraFeatures.None
-                    && _values.GetOrAdd(feature, f => _featureFlags.IsFeatureEnabled(Constants.FeatureName + "." + f, DefaultFeatures.HasFlag(f))))
+                    && _featureFlags.IsFeatureEnabled(Constants.FeatureName + "." + feature, DefaultFeatures.HasFlag(feature)))
                 {
                     result |= feature;
                 }
