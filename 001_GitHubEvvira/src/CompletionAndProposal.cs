@@ -28,7 +28,7 @@ namespace GitHub.Evvira
         }
 
         protected CompletionAndProposal(Completion completion, string description, IReadOnlyList<ProposedEdit> edits, VirtualSnapshotPoint caret, CompletionState completionState = null, ProposalFlags flags = ProposalFlags.None, Func<bool> commitAction = null, string proposalId = null, string acceptText = null, string nextText = null, NormalizedSnapshotSpanCollection scope = null) :
-            base(description, edits, caret, completionState, flags, commitAction, proposalId, acceptText, nextText)
+            base(description, edits, caret, completionState, flags, commitAction, proposalId, acceptText, nextText, scope)
         {
             this.Completion = completion;
         }

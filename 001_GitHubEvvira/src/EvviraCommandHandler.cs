@@ -67,12 +67,13 @@ namespace GitHub.Evvira
                         JoinableTaskExtensions.FileAndForgetForEvvira(
                             ThreadHelper.JoinableTaskFactory.RunAsync(async delegate
                             {
-                                // Moves panel completions off the UI thread before starting the
-                                // request.
+                                // The caret belongs to the UI thread, so it is read before moving
+                                // panel completions off the UI thread to start the request.
+                                var caret = args.TextView.Caret.Position.VirtualBufferPosition;
                                 await TaskScheduler.Default;
 
                                 // Ignoring the result, as the proposals will appear directly on the source, rather than returning them
-                                await provider.StartPanelCompletionsAsync(args.TextView.Caret.Position.VirtualBufferPosition, args.PanelId, VsShellUtilities.ShutdownToken);
+                                await provider.StartPanelCompletionsAsync(caret, args.PanelId, VsShellUtilities.ShutdownToken);
                             }),
                             nameof(ExecuteCommand));
                     }

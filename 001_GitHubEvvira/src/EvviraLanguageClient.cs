@@ -169,6 +169,7 @@ namespace GitHub.Evvira
             if (previousProcess is not null)
             {
                 Diagnostics.Reporting.Log("LSP", "Recursive calls to ActivateAsync");
+                hostProcess.Dispose();
                 throw new InvalidOperationException("Recursive calls to ActivateAsync");
             }
             return hostProcess.Connection;
@@ -571,7 +572,10 @@ namespace GitHub.Evvira
                 Diagnostics.Reporting.Log("Evvira is now disabled. Fix the following error and restart Visual Studio:", e.Message);
                 Factory.GlobalContext.AuthStatus = null;
                 Factory.GlobalContext.AgentStatus = new AgentStatus(ProgressStatus.Error, "GitHub Evvira is disabled due to an error: " + e.Message);
-                await Factory.Settings.DisableCurrentInstanceAsync();
+                if (Factory.Settings != null)
+                {
+                    await Factory.Settings.DisableCurrentInstanceAsync();
+                }
             }
         }
 

@@ -99,7 +99,7 @@ namespace GitHub.Evvira
                     {
                         return $"GitHub Evvira is disabled for {_view.TextSnapshot.ContentType.DisplayName}";
                     }
-                    else if (_globalContext.HasInitializationStarted && !_globalContext.IsLspInitialized)
+                    else if (!_globalContext.HasInitializationStarted && !_globalContext.IsLspInitialized)
                     {
                         return $"GitHub Evvira has not been started";
                     }
@@ -180,7 +180,7 @@ namespace GitHub.Evvira
                 && !IsEvviraDisabled;
 
             // Depends on both values above, so this line must stay last of the three.
-            IsEvviraActive = !_globalContext.IsLspInitialized && !IsEvviraDisabled && !IsEvviraWithStatusError;
+            IsEvviraActive = _globalContext.IsLspInitialized && !IsEvviraDisabled && !IsEvviraWithStatusError;
             // StatusSummary has no backing field, so its change is raised on every update to make
             // the binding re-read it.
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(StatusSummary)));

@@ -195,7 +195,7 @@ namespace GitHub.Evvira
 
             var proposals = ProposalsFromCompletions(filteredCompletionsList, caret, document.InsertAt, completionState, _language);
 
-            if (proposals == null)
+            if (proposals.Count == 0)
             {
                 Diagnostics.Reporting.ReportVerboseStatus(() => "Aborting RequestProposalsAsync because all Evvira completions were filtered out.");
                 return new CompletionsResult();
@@ -226,10 +226,10 @@ namespace GitHub.Evvira
                     return null; // no additional completions
                 }
 
-                // Passing completions.Length as start skips the completions already offered, so
-                // only the new alternatives become lazy proposals. The index is into the
-                // unfiltered list while the list here is filtered, so the two counts can differ.
-                return ProposalsFromCompletions(cyclingCompletionsList, caret, document.InsertAt, completionState, _language, completions.Length);
+                // Passing the filtered count as start skips the completions already offered, so
+                // only the new alternatives become lazy proposals. The index is into the filtered
+                // list, like the list here, since filtering can drop some of the first completions.
+                return ProposalsFromCompletions(cyclingCompletionsList, caret, document.InsertAt, completionState, _language, filteredCompletionsList.Count);
             }
 
             var evviraCompletionsCollection = new EvviraProposalCollection(proposals, CalculateAlternativePromptProposals);

@@ -65,6 +65,8 @@ namespace GitHub.Evvira
         private bool _isInstanceEnabled = true;
         private JoinableTask _initializationTask;
         private bool? _autoDetectSignInFlow;
+        private IVsSolution _solution;
+        private uint _solutionEventsCookie;
 
         [ImportingConstructor]
         public EvviraSettings(
@@ -88,8 +90,8 @@ namespace GitHub.Evvira
                 _vsSolutionPersistence = await serviceProvider.GetServiceAsync<SVsSolutionPersistence, IVsSolutionPersistence>();
                 _settingsManager = await serviceProvider.GetServiceAsync<SVsSettingsPersistenceManager, ISettingsManager>();
                 await _jtf.SwitchToMainThreadAsync(VsShellUtilities.ShutdownToken);
-                IVsSolution solution = await serviceProvider.GetServiceAsync<SVsSolution, IVsSolution>();
-                solution.AdviseSolutionEvents(this, out _);
+                IVsSolution solution = _solution = await serviceProvider.GetServiceAsync<SVsSolution, IVsSolution>();
+                solution.AdviseSolutionEvents(this, out _solutionEventsCookie);
                 ResetSolutionEnabled();
             });
 
@@ -143,6 +145,9 @@ namespace GitHub.Evvira
             {
                 a.Handle(inner => inner is OperationCanceledException);
             }
+
+            // The solution would otherwise keep this disposed object as a listener.
+            _solution?.UnadviseSolutionEvents(_solutionEventsCookie);
         }
 
         public bool IsExtensionEnabled

@@ -202,10 +202,11 @@ namespace GitHub.Evvira
 
         public override async Task OnProposalUpdatedAsync(SuggestionSessionBase session, ProposalBase originalProposal, ProposalBase currentProposal, Microsoft.VisualStudio.Language.Suggestions.ReasonForUpdate reason, VirtualSnapshotPoint caret, CompletionState completionState, CancellationToken cancel)
         {
-            // Moving the selection with the keyboard ends the suggestion.
+            // Moving the selection with the keyboard ends the suggestion. Each diverged reason has
+            // a dismiss reason of the same value, so the cast passes the update's own reason on.
             if (reason.HasFlag(Microsoft.VisualStudio.Language.Suggestions.ReasonForUpdate.DivergedAfterCompletionChange))
             {
-                await session.DismissAsync(ReasonForDismiss.DismissedAfterCompletionChange, cancel);
+                await session.DismissAsync((ReasonForDismiss)reason, cancel);
             }
         }
     }

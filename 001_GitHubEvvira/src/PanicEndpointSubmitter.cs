@@ -73,9 +73,9 @@ namespace GitHub.Evvira
             string editorVersion = await editorVersionProvider.GetEditorVersionAsync() ?? "unknown";
             string pluginVersion = ThisAssembly.AssemblyFileVersion;
             // Round-trip UTC stamp with milliseconds and a literal Z, for example
-            // "2024-05-01T09:30:15.123Z"; format depends on the current culture only for digits,
-            // not separators.
-            string timestamp = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fffZ");
+            // "2024-05-01T09:30:15.123Z"; the invariant culture keeps the separators and the
+            // Gregorian year whatever the user's culture.
+            string timestamp = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
             string machineId = this.determineMachineIdFunc();
             string sessionId = PanicEndpointSubmitter.SessionId;
             string ver = this.determineWindowsVersionFunc();

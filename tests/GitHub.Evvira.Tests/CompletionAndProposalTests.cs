@@ -42,6 +42,16 @@ namespace GitHub.Evvira.Tests
         }
 
         [Fact]
+        public void TheScopeReachesTheProposal()
+        {
+            var snapshot = new TextModel("abc").Current;
+            var scope = new NormalizedSnapshotSpanCollection(new SnapshotSpan(snapshot, 0, 3));
+            var edit = new[] { new ProposedEdit(new SnapshotSpan(snapshot, 3, 0), "d") };
+
+            Assert.Same(scope, CompletionAndProposal.TryCreateProposal(AnyCompletion, null, edit, new VirtualSnapshotPoint(snapshot, 3), scope: scope).Scope);
+        }
+
+        [Fact]
         public void DuplicatesShareTheirReplacementText()
         {
             var caret = new VirtualSnapshotPoint(new TextModel("abc").Current, 3);

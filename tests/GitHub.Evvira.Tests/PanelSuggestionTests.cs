@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.VisualStudio.Language.Suggestions;
 using Microsoft.VisualStudio.Text;
+using Moq;
 using Xunit;
 
 namespace GitHub.Evvira.Tests
@@ -53,6 +54,18 @@ namespace GitHub.Evvira.Tests
 
             Assert.Empty(suggestion.Proposals);
             Assert.Null(suggestion.TryGetProposal(Completions[1]));
+        }
+
+        [Fact]
+        public async Task ACompletionChangeDismissesWithItsOwnReasonAndOtherUpdatesDoNot()
+        {
+            var session = new Mock<SuggestionSessionBase>();
+
+            await new PanelSuggestion(null).OnProposalUpdatedAsync(session.Object, null, null, ReasonForUpdate.UpdatedAfterTypeChar, default, null, CancellationToken.None);
+            await new PanelSuggestion(null).OnProposalUpdatedAsync(session.Object, null, null, ReasonForUpdate.DivergedAfterCompletionChange, default, null, CancellationToken.None);
+
+            session.Verify(s => s.DismissAsync(It.IsAny<ReasonForDismiss>(), It.IsAny<CancellationToken>()), Times.Once);
+            session.Verify(s => s.DismissAsync(ReasonForDismiss.DismissedAfterCompletionChange, It.IsAny<CancellationToken>()));
         }
     }
 }

@@ -153,12 +153,12 @@ namespace GitHub.Evvira.Auth
                 return null;
             }
             var authStatus = await ClientManager.SignInWithGithubTokenAsync(new GithubTokenParam(identity.Token, identity.Username));
-            // NotSignedIn even with a token: the account is marked valid in the store before the
+            // NotSignedIn even with a token: the account is marked invalid in the store before the
             // dialog is offered.
             if (authStatus?.Status == AuthStatus.NotSignedIn)
             {
                 var storageServiceClient = await GetStorageServiceClientAsync();
-                await storageServiceClient.UpdateStateAsync(identity.Account, isValid: true);
+                await storageServiceClient.UpdateStateAsync(identity.Account, isValid: false);
                 await LaunchDialogAsync(showSignInUI);
             }
             else if (authStatus?.Status == AuthStatus.NotAuthorized)

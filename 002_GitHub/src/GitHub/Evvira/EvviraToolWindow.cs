@@ -84,7 +84,7 @@ namespace GitHub.Evvira
         }
 
         /// <summary>
-        /// The event handlers stay attached for the whole life of the window. Results from requests
+        /// The event handlers stay attached until the window is disposed. Results from requests
         /// the window no longer tracks are filtered out inside the handlers.
         /// </summary>
         public EvviraToolWindow() : base(null)
@@ -133,6 +133,10 @@ namespace GitHub.Evvira
                 {
                     frame2.Unadvise(windowFrameNotifyCookie);
                 }
+
+                // The client manager outlives the window, so its events must not keep calling it.
+                clientManager.PanelSolution -= OnPanelSolution;
+                clientManager.PanelSolutionsDone -= OnPanelSolutionsDone;
             }
 
             // Runs whether or not disposing is set, so preview items are released on every dispose
@@ -306,10 +310,11 @@ namespace GitHub.Evvira
                                 filePath,
                                 textView.TextBuffer.ContentType);
 
-                            // The replaced entry is removed and uncounted, so LoadedSolutions
-                            // stays equal to the number of items.
+                            // The replaced entry is released, removed and uncounted, so
+                            // LoadedSolutions stays equal to the number of items.
                             if (last != null)
                             {
+                                last.Dispose();
                                 Solutions.Remove(last);
                                 LoadedSolutions--;
                             }
@@ -347,9 +352,9 @@ namespace GitHub.Evvira
             {
                 await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(VsShellUtilities.ShutdownToken);
 
-                // Any non-null panel id marks loading as done while a request is open. The id is
-                // not compared with the current panel id here.
-                if (e.PanelId != null && position.HasValue)
+                // Only the current request's panel id marks loading as done while a request is
+                // open; a late done event from an earlier request is ignored.
+                if (e.PanelId != null && e.PanelId == panelId && position.HasValue)
                 {
                     using (Reporting.ReportDuration($"{nameof(EvviraToolWindow)}.{nameof(OnPanelSolutionsDone)}"))
                     {
