@@ -90,8 +90,8 @@ namespace GitHub.Evvira
                 _vsSolutionPersistence = await serviceProvider.GetServiceAsync<SVsSolutionPersistence, IVsSolutionPersistence>();
                 _settingsManager = await serviceProvider.GetServiceAsync<SVsSettingsPersistenceManager, ISettingsManager>();
                 await _jtf.SwitchToMainThreadAsync(VsShellUtilities.ShutdownToken);
-                IVsSolution solution = _solution = await serviceProvider.GetServiceAsync<SVsSolution, IVsSolution>();
-                solution.AdviseSolutionEvents(this, out _solutionEventsCookie);
+                _solution = await serviceProvider.GetServiceAsync<SVsSolution, IVsSolution>();
+                _solution.AdviseSolutionEvents(this, out _solutionEventsCookie);
                 ResetSolutionEnabled();
             });
 
