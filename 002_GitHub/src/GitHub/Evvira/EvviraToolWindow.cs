@@ -290,12 +290,12 @@ namespace GitHub.Evvira
 
                             // We need to remember the initial whitespace because we need to remove it from proceeding lines
                             // or the formatter will re-indent them again and we end up with double indentation.
-                            var initialIndentChars = solution.Text.TakeWhile(c => c == ' ' || c == '\t');
+                            var initialIndentChars = newCompletion.Text.TakeWhile(c => c == ' ' || c == '\t');
                             var indentString = string.Concat(initialIndentChars);
 
                             var newText = new StringBuilder();
 
-                            using var reader = new StringReader(solution.Text);
+                            using var reader = new StringReader(newCompletion.Text);
                             for (string line = null; (line = await reader.ReadLineAsync()) != null;)
                             {
                                 if (line.StartsWith(indentString))
@@ -306,7 +306,7 @@ namespace GitHub.Evvira
                             }
 
                             var newTextView = ColorizedTextFactory.CreateTextView(
-                                newCompletion.Text,
+                                newText.ToString().TrimEnd('\r', '\n'),
                                 filePath,
                                 textView.TextBuffer.ContentType);
 
