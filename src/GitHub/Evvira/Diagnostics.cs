@@ -51,7 +51,7 @@ namespace GitHub.Evvira
             //   dotnet trace collect --process-id <pid> --providers "GitHub.Evvira"
             //
             // We use this mechanism so as to avoid always showing a "Evvira..." entry on the VS statusbar.
-            _source = new DiagnosticListener("GitHub.Evvira");
+            _source = new DiagnosticListener(Constants.DefaultDiagnosticName);
 
             // A missing or unparsable variable leaves debugFlag false, since TryParse sets false
             // on failure.
@@ -99,7 +99,7 @@ namespace GitHub.Evvira
             //   dotnet trace collect --process-id <pid> --providers "GitHub.Evvira"
             //
             // We use this mechanism so as to avoid always showing a "Evvira..." entry on the VS statusbar.
-            _source = new DiagnosticListener("GitHub.Evvira");
+            _source = new DiagnosticListener(Constants.DefaultDiagnosticName);
 
             bool.TryParse(Environment.GetEnvironmentVariable("GITHUB_EVVIRA_DEBUG") ?? "false", out bool debugFlag);
             IsEvviraDebugEnvVarSet = isDebugEnvVarSet;
@@ -133,7 +133,7 @@ namespace GitHub.Evvira
             {
                 // log is false because WriteDiagnosticSource already received this event by name
                 // just above.
-                ReportStatusCore(() => $"{name} [{value?.ToString() ?? string.Empty}]", category: "Verbose", log: false);
+                ReportStatusCore(() => $"{name} [{value?.ToString() ?? string.Empty}]", category: Constants.LogLevels.Verbose, log: false);
             }
         }
 
@@ -143,7 +143,7 @@ namespace GitHub.Evvira
             {
                 // The status bar is only touched when both /log and the experimental instance
                 // apply, even if the caller asked for it.
-                ReportStatusCore(message, showInStatusBar: showInStatusBar && IsDevEnvExperimentalInstance, category: "Verbose");
+                ReportStatusCore(message, showInStatusBar: showInStatusBar && IsDevEnvExperimentalInstance, category: Constants.LogLevels.Verbose);
                 if (debugFail)
                 {
                     // The message is evaluated a second time here, so a delegate with side effects
@@ -167,7 +167,7 @@ namespace GitHub.Evvira
             if (VsShellUtilities.ShutdownToken.IsCancellationRequested)
                 return;
 
-            ReportStatusCore(() => $"An error occurred for '{entityName}': {message}", category: "Error");
+            ReportStatusCore(() => $"An error occurred for '{entityName}': {message}", category: Constants.LogLevels.Error);
 
             ThreadHelper.JoinableTaskFactory.RunAsync(async delegate
             {

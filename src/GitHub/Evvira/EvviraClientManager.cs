@@ -20,9 +20,6 @@ namespace GitHub.Evvira
     [Export(typeof(IEvviraClientManager))]
     internal class EvviraClientManager : IEvviraClientManager, IDisposable
     {
-        private const string PackageGuidString = "22818076-B98C-4525-B959-C9E12FF2433C";
-        private static readonly Guid PackageGuid = new Guid(PackageGuidString);
-
         /// <summary>
         /// Created once in the constructor and never replaced, so its null checks elsewhere never
         /// fire; what varies is whether its Service has been set up yet.
@@ -202,7 +199,7 @@ namespace GitHub.Evvira
                 {
                     // A failure to load the package is logged and swallowed, so the filtering
                     // setting is still read and the flag still set.
-                    await vsShell.LoadPackageAsync(PackageGuid);
+                    await vsShell.LoadPackageAsync(Constants.PackageGuid);
                 }
                 catch (Exception ex)
                 {
@@ -749,7 +746,7 @@ namespace GitHub.Evvira
             // Only C# requests with a position are analyzed. Everything else returns the server
             // response unchanged.
             if (response != null &&
-                request.Document.LanguageId == "csharp" &&
+                request.Document.LanguageId == Constants.LangId.CSharp &&
                 request.Position.HasValue)
             {
                 var position = request.Position.Value;

@@ -43,7 +43,7 @@ public partial class EvviraControl : UserControl
                 ErrorHandler.ThrowOnFailure(shellService.ShowContextMenu(
                     0,
                     ref commandSet,
-                    4096,
+                    Constants.Menus.TextEditorMarginMenu,
                     pnts,
                     null));
             }

@@ -32,7 +32,7 @@ internal class EvviraDiagnosticObserver : IObserver<DiagnosticListener>, IObserv
 
     public void OnNext(DiagnosticListener value)
     {
-        if (value.Name == "GitHub.Evvira")
+        if (value.Name == Constants.DefaultDiagnosticName)
         {
             subscriptions.Add(value.Subscribe(this));
         }
@@ -65,7 +65,7 @@ internal class EvviraDiagnosticObserver : IObserver<DiagnosticListener>, IObserv
                 // The activity log is written on the main thread. The switch is cancelled once the
                 // shell starts shutting down.
                 await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(VsShellUtilities.ShutdownToken);
-                activityLog.LogEntry(3u, "GitHub.Evvira", description);
+                activityLog.LogEntry((uint)__ACTIVITYLOG_ENTRYTYPE.ALE_INFORMATION, Constants.DefaultDiagnosticName, description);
             }
         }).FileAndForget("LogEntry");
     }

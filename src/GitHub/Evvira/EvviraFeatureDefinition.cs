@@ -12,6 +12,6 @@ internal class EvviraFeatureDefinition
     /// MEF fills this field during composition.
     /// </summary>
     [Export]
-    [Name("GitHub.Evvira")]
+    [Name(Constants.FeatureName)]
     public FeatureDefinition EvviraFeature = null!;
 }

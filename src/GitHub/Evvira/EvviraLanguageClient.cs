@@ -201,7 +201,7 @@ namespace GitHub.Evvira
             {
                 await service.SetEditorInfoAsync(new SetEditorInfoRequest(
                     new NameVersion("VisualStudio", editorVersion),
-                    new NameVersion("evvira-vs", "1.156.0.0"),
+                    new NameVersion("evvira-vs", ThisAssembly.Project.Version),
                     GetProxySettings()));
                 await SetInitialAuthStatusAsync(service);
             }

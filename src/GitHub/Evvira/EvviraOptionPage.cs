@@ -12,7 +12,7 @@ namespace GitHub.Evvira
     /// Options page that hosts a Windows Forms property grid inside WPF, editing a view model that
     /// is copied to and from the shared settings service.
     /// </summary>
-    [Guid("F537FB30-A54E-4BD7-8EE0-5AE9D2C953E1")]
+    [Guid(Constants.SettingsOptionPageGuidString)]
     class EvviraOptionPage : UIElementDialogPage, IServiceProvider
     {
         private WindowsFormsHost view;

@@ -24,14 +24,14 @@ using Task = System.Threading.Tasks.Task;
 
 namespace GitHub.Evvira
 {
-    [Guid("22818076-B98C-4525-B959-C9E12FF2433C")]
-    [InstalledProductRegistration("#100", "#110", "1.156.0.0 (v1.156.0.0@82fafb995)")]
+    [Guid(Constants.PackageGuidString)]
+    [InstalledProductRegistration("#100", "#110", ThisAssembly.Project.Version + " (" + ThisAssembly.Project.RepositoryBranch + "@" + ThisAssembly.Project.RepositorySha + ")")]
     [PackageRegistration(RegisterUsing = RegistrationMethod.CodeBase, UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
     [ProvideMenuResource("Menus.ctmenu", 1)]
     [ProvideOptionPage(typeof(EvviraOptionPage), "GitHub", "Evvira", 140, 150, false)]
     [ProvideToolWindow(typeof(EvviraToolWindow), Transient = true, Orientation = ToolWindowOrientation.Right, Style = VsDockStyle.Tabbed, Window = "DocumentWell", DockedWidth = 800)]
     [ProvideBindingPath]
-    [ProvideAutoLoad("{F1536EF8-92EC-443C-9ED7-FDADF150DA82}", PackageAutoLoadFlags.BackgroundLoad)]
+    [ProvideAutoLoad(VSConstants.UICONTEXT.SolutionExists_string, PackageAutoLoadFlags.BackgroundLoad)]
     public class EvviraPackage : AsyncPackage, IOleCommandTarget
     {
         private IEvviraClientManager _clientManager;
@@ -105,16 +105,16 @@ namespace GitHub.Evvira
 
         private static void LogStartup()
         {
-            string agentVersion = "1.156.0";
-            // With agentVersion fixed to "1.156.0", Substring(1) gives ".156.0", which differs, so
-            // the reported text becomes "1.156.0 (1.156.0)".
+            string agentVersion = ThisAssembly.Project.AgentVersion;
+            // The agent version has no leading "v", so Substring(1) never equals the release tag
+            // and the reported text becomes "1.156.0 (1.156.0)".
             if (string.IsNullOrEmpty(agentVersion))
             {
-                agentVersion = "1.156.0 ()";
+                agentVersion = ThisAssembly.Project.AgentReleaseTag + " (" + ThisAssembly.Project.AgentRun + ")";
             }
-            else if (agentVersion.Substring(1) != "1.156.0")
+            else if (agentVersion.Substring(1) != ThisAssembly.Project.AgentReleaseTag)
             {
-                agentVersion += " (1.156.0)";
+                agentVersion += " (" + ThisAssembly.Project.AgentReleaseTag + ")";
             }
 
             Diagnostics.Reporting.ReportStatus(() => "GitHub Evvira Agent " + agentVersion, false, false);
@@ -203,7 +203,7 @@ namespace GitHub.Evvira
                                 var toolsOptions = new CommandID(VSConstants.GUID_VSStandardCommandSet97, (int)VSConstants.VSStd97CmdID.ToolsOptions);
                                 // The argument selects the Tools > Options page opened by the info
                                 // bar's Modify button.
-                                menuCommandService.GlobalInvoke(toolsOptions, "c6a0ae28-f8eb-330b-8012-35a3022dded0");
+                                menuCommandService.GlobalInvoke(toolsOptions, Constants.IntelliCodeSettingsPageGuidString);
                             })
                         });
                 }

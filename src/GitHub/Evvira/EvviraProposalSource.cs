@@ -22,8 +22,8 @@ namespace GitHub.Evvira
         // cspell:disable-next-line
         private const string CompletionsTitle = "Completions";
         private const string CyclingCompletionsTitle = "CyclingCompletions";
-        internal const ProposalFlags _disableInIntelliSense = (ProposalFlags)0x20;
-        internal const ProposalFlags _formatAfterCommit = (ProposalFlags)0x40;
+        internal const ProposalFlags _disableInIntelliSense = ProposalFlags.DisableInIntelliSense;
+        internal const ProposalFlags _formatAfterCommit = ProposalFlags.FormatAfterCommit;
         private readonly TimeSpan _intelliSenseDelay = TimeSpan.FromMilliseconds(250);
         private readonly TimeSpan _signatureTimeOut = TimeSpan.FromMilliseconds(250);
         private static readonly object _boxedFalse = false;

@@ -251,8 +251,8 @@ namespace GitHub.Evvira
             }
 
             // A missing value reads as 1. Only a stored 2 counts as disabled.
-            var wholeLineCompletions = _settingsManager.GetValueOrDefault(IntelliCodeCollectionName + "WholeLineCompletions", 1);
-            return (wholeLineCompletions == 2);
+            var wholeLineCompletions = _settingsManager.GetValueOrDefault(IntelliCodeCollectionName + "WholeLineCompletions", Constants.IntellicodeLineCompletionsEnabled);
+            return wholeLineCompletions == Constants.IntellicodeLineCompletionsDisabled;
         }
 
         /// <summary>
@@ -266,8 +266,8 @@ namespace GitHub.Evvira
                 return false;
             }
 
-            var wholeLineCompletionsQueuePredictionAfterReturn = _settingsManager.GetValueOrDefault(IntelliCodeCollectionName + "WholeLineCompletionQueuePredictionAfterReturn", 1);
-            return (wholeLineCompletionsQueuePredictionAfterReturn == 2);
+            var wholeLineCompletionsQueuePredictionAfterReturn = _settingsManager.GetValueOrDefault(IntelliCodeCollectionName + "WholeLineCompletionQueuePredictionAfterReturn", Constants.IntellicodeLineCompletionsEnabled);
+            return wholeLineCompletionsQueuePredictionAfterReturn == Constants.IntellicodeLineCompletionsDisabled;
         }
 
         public bool IsCompatibleTextView(ITextView view)
@@ -303,7 +303,7 @@ namespace GitHub.Evvira
                 return false;
             }
 
-            if (!_featureServiceFactory.GlobalFeatureService.IsEnabled("GitHub.Evvira"))
+            if (!_featureServiceFactory.GlobalFeatureService.IsEnabled(Constants.FeatureName))
             {
                 return false;
             }

@@ -21,10 +21,10 @@ namespace GitHub.Evvira
     /// the client manager events and are kept in arrival order in Solutions, which the next and
     /// previous commands step through.
     /// </summary>
-    [Guid("DF72777A-9FAD-4A96-A35F-866EFD0A1CE4")]
+    [Guid(Constants.ToolWindowPaneGuidString)]
     public class EvviraToolWindow : ToolWindowPane, IEvviraWindow, INotifyPropertyChanged, IVsWindowFrameEvents, IVsWindowFrameNotify
     {
-        private const uint FrameCloseOptions = 0x10100;
+        private const uint FrameCloseOptions = (uint)__FRAMECLOSE.FRAMECLOSE_NoSave;
 
         private readonly PanelSuggestionManager panelSuggestionManager;
         private readonly IEvviraClientManager clientManager;
@@ -89,7 +89,7 @@ namespace GitHub.Evvira
         /// </summary>
         public EvviraToolWindow() : base(null)
         {
-            Caption = "GitHub Evvira";
+            Caption = ThisAssembly.Project.Title;
             Content = new EvviraWindowControl(this);
 
             var componentModel = ServiceProvider.GlobalProvider.GetService<SComponentModel, IComponentModel>();

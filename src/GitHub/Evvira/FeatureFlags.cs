@@ -20,7 +20,7 @@ namespace GitHub.Evvira
     [PartCreationPolicy(CreationPolicy.Shared)]
     internal class FeatureFlags : IFeatureFlags
     {
-        private const int AppDataDirPropertyId = -9055;
+        private const int AppDataDirPropertyId = (int)__VSSPROPID4.VSSPROPID_LocalAppDataDir;
 
         private readonly ConcurrentDictionary<string, bool> features = new ConcurrentDictionary<string, bool>();
         private readonly AsyncLazy<object?> vsFeatureFlags;

@@ -47,7 +47,7 @@ namespace GitHub.Evvira
             }
 
             var timeElapsed = DateTimeOffset.UtcNow.Subtract(lastPressedShortcutDate.Value);
-            return timeElapsed.TotalDays > 7;
+            return timeElapsed.TotalDays > Constants.TotalDaysToAlwaysShowSuggestionTip;
         }
 
         internal void UpdateProposals(IReadOnlyList<CompletionAndProposal> proposals)

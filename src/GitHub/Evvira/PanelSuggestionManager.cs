@@ -18,7 +18,7 @@ namespace GitHub.Evvira
         /// <summary>
         /// Matches the name that PanelSuggestionProvider registers with.
         /// </summary>
-        public const string ProviderName = "EvviraPanelSuggestionProvider";
+        public const string ProviderName = PanelSuggestionProvider.ProviderName;
         private readonly SuggestionServiceBase _suggestionServiceBase;
         private readonly EvviraProposalSourceProvider _evviraProposalSourceProvider;
         private readonly ITextDocumentFactoryService _textDocumentFactoryService;
