@@ -15,8 +15,8 @@ namespace GitHub.Evvira
     internal class ActiveViewProvider : IActiveViewProvider
     {
         private readonly JoinableTaskFactory _jtf;
-        private readonly IVsEditorAdaptersFactoryService adaptersFactory;
-        private readonly AsyncLazy<IVsTextManager> lazyTextManager;
+        private readonly IVsEditorAdaptersFactoryService _adaptersFactory;
+        private readonly AsyncLazy<IVsTextManager> _lazyTextManager;
 
         [ImportingConstructor]
         internal ActiveViewProvider(
@@ -25,9 +25,9 @@ namespace GitHub.Evvira
             IVsEditorAdaptersFactoryService adaptersFactory)
         {
             _jtf = jtc.Factory;
-            this.adaptersFactory = adaptersFactory;
+            _adaptersFactory = adaptersFactory;
             // Resolves the text manager once on first use and reuses it for later calls.
-            lazyTextManager = new AsyncLazy<IVsTextManager>(
+            _lazyTextManager = new AsyncLazy<IVsTextManager>(
                 async () => await serviceProvider.GetServiceAsync<SVsTextManager, IVsTextManager>(),
                 _jtf);
         }
@@ -56,13 +56,13 @@ namespace GitHub.Evvira
 
             // Only a focused view with a text buffer counts as active; any failed HRESULT or null
             // yields null.
-            if (await lazyTextManager.GetValueAsync() is IVsTextManager tm
+            if (await _lazyTextManager.GetValueAsync() is IVsTextManager tm
                 && ErrorHandler.Succeeded(tm.GetActiveView(fMustHaveFocus: 1, null, out IVsTextView textView))
                 && textView is not null
                 && ErrorHandler.Succeeded(textView.GetBuffer(out var textLines))
                 && textLines is not null)
             {
-                var wpfTextView = adaptersFactory.GetWpfTextView(textView);
+                var wpfTextView = _adaptersFactory.GetWpfTextView(textView);
                 if (wpfTextView is not null)
                 {
                     return wpfTextView;

@@ -102,12 +102,12 @@ namespace GitHub.Evvira
         {
             // The extension is passed without its dot, so "a.cs" gives "cs". Any language other
             // than C#, VB or F# falls back to C#.
-            string ProgrammingLanguage = languageMapper.GetLanguage(contentType, Path.GetExtension(filePath).TrimStart('.')).Name;
+            string programmingLanguage = languageMapper.GetLanguage(contentType, Path.GetExtension(filePath).TrimStart('.')).Name;
 
-            if (ProgrammingLanguage != LanguageNames.CSharp &&
-                ProgrammingLanguage != LanguageNames.VisualBasic &&
-                ProgrammingLanguage != LanguageNames.FSharp)
-                ProgrammingLanguage = LanguageNames.CSharp;
+            if (programmingLanguage != LanguageNames.CSharp &&
+                programmingLanguage != LanguageNames.VisualBasic &&
+                programmingLanguage != LanguageNames.FSharp)
+                programmingLanguage = LanguageNames.CSharp;
 
             // New ids on each call, so the same filePath used twice yields two separate projects.
             var projectId = ProjectId.CreateNewId("Miscellaneous Files Project for " + filePath);
@@ -125,7 +125,7 @@ namespace GitHub.Evvira
               VersionStamp.Create(),
               name: "EvviraMiscFiles",
               assemblyName,
-              ProgrammingLanguage,
+              programmingLanguage,
               filePath: null,
               outputFilePath: null,
               compilationOptions: null,

@@ -65,9 +65,9 @@ namespace GitHub.Evvira
             {
                 IComponentModel componentModel;
                 if (!VsShellUtilities.ShutdownToken.IsCancellationRequested && (componentModel = await ServiceProvider.GetGlobalServiceAsync<SComponentModel, IComponentModel>()) != null
-                && componentModel.TryResolveDependency(out IEvviraSettings _settings))
+                && componentModel.TryResolveDependency(out IEvviraSettings settings))
                 {
-                    return _settings;
+                    return settings;
                 }
 
                 return null;
@@ -80,9 +80,9 @@ namespace GitHub.Evvira
                 IComponentModel componentModel;
                 if (!VsShellUtilities.ShutdownToken.IsCancellationRequested
                     && (componentModel = await ServiceProvider.GetGlobalServiceAsync<SComponentModel, IComponentModel>()) != null
-                    && componentModel.TryResolveDependency(out PanicEndpointSubmitter _submitter))
+                    && componentModel.TryResolveDependency(out PanicEndpointSubmitter submitter))
                 {
-                    return _submitter;
+                    return submitter;
                 }
 
                 return null;

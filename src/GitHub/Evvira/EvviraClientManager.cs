@@ -178,7 +178,7 @@ namespace GitHub.Evvira
             }
         }
 
-        private bool isPackageLoaded;
+        private bool _isPackageLoaded;
 
         /// <summary>
         /// Not guarded by a lock. Concurrent first callers may each run the load, which finishes on
@@ -186,7 +186,7 @@ namespace GitHub.Evvira
         /// </summary>
         private async Task ForcePackageLoadAsync()
         {
-            if (isPackageLoaded)
+            if (_isPackageLoaded)
             {
                 return;
             }
@@ -208,7 +208,7 @@ namespace GitHub.Evvira
             }
 
             _useSemanticPredictionAnalyzer = await Settings.IsSemanticFilteringEnabledAsync();
-            isPackageLoaded = true;
+            _isPackageLoaded = true;
         }
 
         /// <summary>
@@ -579,7 +579,7 @@ namespace GitHub.Evvira
 
             // Counts are read outside the lock only to size the lists.
             var addedDocuments = new List<ITextDocument>(_registeredDocuments.Count);
-            var closedDillDocuments = new List<ITextDocument>(_registeredDocuments.Count);
+            var closedDocuments = new List<ITextDocument>(_registeredDocuments.Count);
             lock (_registeredDocuments)
             {
                 foreach (var (buffer, record) in _registeredDocuments)
@@ -589,7 +589,7 @@ namespace GitHub.Evvira
                     bool isTracked = IsEnabledAndReady && Settings.IsEnabledForBuffer(buffer);
                     if (isTracked != record.IsTracked)
                     {
-                        (isTracked ? addedDocuments : closedDillDocuments).Add(record.Document);
+                        (isTracked ? addedDocuments : closedDocuments).Add(record.Document);
                         record.IsTracked = isTracked;
                     }
                 }
@@ -602,9 +602,9 @@ namespace GitHub.Evvira
 
             if (_languageClient.IsInitialized)
             {
-                if (workspaceChanged || closedDillDocuments.Count > 0 || addedDocuments.Count > 0)
+                if (workspaceChanged || closedDocuments.Count > 0 || addedDocuments.Count > 0)
                 {
-                    foreach (var document in closedDillDocuments)
+                    foreach (var document in closedDocuments)
                     {
                         await _languageClient.OnClosedAsync(document);
                     }
@@ -631,20 +631,20 @@ namespace GitHub.Evvira
         {
             // The first flag says the buffer was registered; the second says the server had it
             // open.
-            bool tracked = false;
+            bool registered = false;
             bool isTracked = false;
             lock (_registeredDocuments)
             {
                 if (_registeredDocuments.TryGetValue(e.TextDocument.TextBuffer, out var record))
                 {
-                    tracked = true;
+                    registered = true;
                     isTracked = record.IsTracked;
                     // Removed under the lock before unsubscribing, so a concurrent change event no
                     // longer finds a record and sends nothing.
                     _registeredDocuments.Remove(e.TextDocument.TextBuffer);
                 }
             }
-            if (tracked)
+            if (registered)
             {
                 e.TextDocument.FileActionOccurred -= OnFileActionOccurred;
                 e.TextDocument.TextBuffer.ContentTypeChanged -= OnContentTypeChanged;

@@ -108,9 +108,8 @@ namespace GitHub.Evvira
                 return view.Properties.TryGetProperty<IVsTextView>(typeof(IVsTextView), out var vsTextView) &&
                      ErrorHandler.Succeeded(vsTextView.GetBuffer(out var vsTextLines)) &&
                      vsTextLines is IVsUserData vsUserData &&
-                     ErrorHandler.Succeeded(vsUserData.GetData(ref SnippetUserDataGuid, out var vsUserDataGuid)) &&
-                     vsUserDataGuid is bool &&
-                     (bool)vsUserDataGuid;
+                     ErrorHandler.Succeeded(vsUserData.GetData(ref SnippetUserDataGuid, out var isSnippetDisplayed)) &&
+                     isSnippetDisplayed is true;
             }
             catch (Exception)
             {

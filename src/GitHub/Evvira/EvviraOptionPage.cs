@@ -56,7 +56,7 @@ namespace GitHub.Evvira
                 settings.IsGloballyEnabled = this.viewModel.IsGloballyEnabled;
                 settings.UseCompletionSignatures = this.viewModel.UseCompletionSignatures;
                 settings.FormatSuggestion = this.viewModel.FormatSuggestion;
-                settings.AcceptNonTrustedCertificatesAutomatically = this.viewModel.AcceptNontrustedCertificatesAutomatically;
+                settings.AcceptNonTrustedCertificatesAutomatically = this.viewModel.AcceptNonTrustedCertificatesAutomatically;
                 settings.SignInWithDeviceFlow = this.viewModel.SignInWithDeviceFlow;
             }
         }

@@ -58,7 +58,7 @@ namespace GitHub.Evvira
         private bool? _isGloballyEnabled;
         private bool? _useCompletionSignatures;
         private bool? _acceptNonTrustedCertificatesAutomatically;
-        private FormatOption? _isFormatDocumentEnabled;
+        private FormatOption? _formatSuggestion;
         private bool? _signInWithDeviceFlow;
         private bool? _isSolutionEnabled;
         private DateTimeOffset? _lastPressedShortcutDate;
@@ -231,8 +231,8 @@ namespace GitHub.Evvira
         {
             // The key is "FormatSuggestion", not the field name. Selection is used when nothing is
             // stored.
-            get { return GetValue(ref _isFormatDocumentEnabled, nameof(FormatSuggestion), defaultValue: FormatOption.Selection).Value; }
-            set { SetValue(ref _isFormatDocumentEnabled, value, nameof(FormatSuggestion)); }
+            get { return GetValue(ref _formatSuggestion, nameof(FormatSuggestion), defaultValue: FormatOption.Selection).Value; }
+            set { SetValue(ref _formatSuggestion, value, nameof(FormatSuggestion)); }
         }
 
         public DateTimeOffset? LastPressedShortcutDate

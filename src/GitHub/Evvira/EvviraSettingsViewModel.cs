@@ -28,7 +28,7 @@ namespace GitHub.Evvira
         [DisplayName("Accept non-trusted certificates automatically")]
         [Description("Accept non-trusted certificates automatically")]
         [DefaultValue(false)]
-        public bool AcceptNontrustedCertificatesAutomatically { get; set; }
+        public bool AcceptNonTrustedCertificatesAutomatically { get; set; }
 
         [Category("Fomatting")]
         [DisplayName("Format")]
@@ -68,10 +68,10 @@ namespace GitHub.Evvira
                 OnPropertyChanged(nameof(FormatSuggestion));
             }
 
-            if (AcceptNontrustedCertificatesAutomatically != settings.AcceptNonTrustedCertificatesAutomatically)
+            if (AcceptNonTrustedCertificatesAutomatically != settings.AcceptNonTrustedCertificatesAutomatically)
             {
-                AcceptNontrustedCertificatesAutomatically = settings.AcceptNonTrustedCertificatesAutomatically;
-                OnPropertyChanged(nameof(AcceptNontrustedCertificatesAutomatically));
+                AcceptNonTrustedCertificatesAutomatically = settings.AcceptNonTrustedCertificatesAutomatically;
+                OnPropertyChanged(nameof(AcceptNonTrustedCertificatesAutomatically));
             }
 
             if (SignInWithDeviceFlow != settings.SignInWithDeviceFlow)

@@ -493,10 +493,10 @@ namespace GitHub.Evvira
             if (selected != null)
             {
                 var selectedIndex = Solutions.IndexOf(selected);
-                var nextIndex = selectedIndex - 1;
-                if (nextIndex >= 0)
+                var previousIndex = selectedIndex - 1;
+                if (previousIndex >= 0)
                 {
-                    DisplaySolution(Solutions[nextIndex]);
+                    DisplaySolution(Solutions[previousIndex]);
                 }
             }
         }

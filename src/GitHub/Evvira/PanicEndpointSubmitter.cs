@@ -46,17 +46,17 @@ namespace GitHub.Evvira
         /// </summary>
         /// <param name="versionProvider">A custom version provider</param>
         /// <param name="determineWindowsVersionFunc">The function to call to get the version of Windows</param>
-        /// <param name="determineWMachineId">The function to call to get the machine ID</param>
+        /// <param name="determineMachineId">The function to call to get the machine ID</param>
         /// <param name="postToEndpoint">The function to call to post to the endpoint</param>
         public PanicEndpointSubmitter(
            IEditorVersionProvider versionProvider,
            Func<string> determineWindowsVersionFunc,
-           Func<string> determineWMachineId,
+           Func<string> determineMachineId,
            Func<string, Task<HttpResponseMessage>> postToEndpoint)
         {
             editorVersionProvider = versionProvider;
             this.determineWindowsVersionFunc = determineWindowsVersionFunc;
-            determineMachineIdFunc = determineWMachineId;
+            determineMachineIdFunc = determineMachineId;
             this.postToEndpointFunc = postToEndpoint;
         }
 

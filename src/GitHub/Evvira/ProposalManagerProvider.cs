@@ -79,10 +79,10 @@ namespace GitHub.Evvira
                     // The caret sits just after the typed whitespace, so Position - 2 is the
                     // character before it; the >= 2 check keeps this index in range.
                     char previousChar = caret.Position.Snapshot[caret.Position.Position - 2];
-                    bool previousBreakSource = EvviraCompletionUtilities.LineBreakCharacters.Contains(previousChar);
+                    bool previousIsLineBreak = EvviraCompletionUtilities.LineBreakCharacters.Contains(previousChar);
                     // Whitespace after a line break or after a non-whitespace character may
                     // trigger; whitespace after whitespace does not.
-                    if (previousBreakSource || !char.IsWhiteSpace(previousChar))
+                    if (previousIsLineBreak || !char.IsWhiteSpace(previousChar))
                     {
                         value = true;
                     }

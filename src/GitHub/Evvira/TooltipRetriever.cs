@@ -26,12 +26,12 @@ namespace GitHub.Evvira
         /// Returns null when no completion session is open or the selected item has no readable
         /// description.
         /// </summary>
-        public async Task<string> GetTooltipContent(ITextView _view, CancellationToken cancellationToken)
+        public async Task<string> GetTooltipContent(ITextView view, CancellationToken cancellationToken)
         {
 
             // The async completion broker is tried first; the legacy broker is asked only when
             // there is no async session.
-            IAsyncCompletionSession asyncSession = _asyncCompletionBroker.GetSession(_view);
+            IAsyncCompletionSession asyncSession = _asyncCompletionBroker.GetSession(view);
             if (asyncSession is not null)
             {
                 string description = await TooltipSignatureFromAsyncSession(asyncSession, cancellationToken);
@@ -39,7 +39,7 @@ namespace GitHub.Evvira
             }
 
             // fallback path for legacy completions
-            ICompletionSession session = _completionBroker.GetSessions(_view).FirstOrDefault();
+            ICompletionSession session = _completionBroker.GetSessions(view).FirstOrDefault();
 
             // A dismissed legacy session is treated as absent.
             if (session is not null && !session.IsDismissed)

@@ -61,13 +61,13 @@ namespace GitHub.Evvira.CSharpFilters
             }
 
             // Filter if any diagnostics occured in the within prediction text and not in the AllowWithinPredictionDiagnosticSet
-            foreach (var diagonostic in withinPredictionSpanDiagnostics)
+            foreach (var diagnostic in withinPredictionSpanDiagnostics)
             {
                 // Every diagnostic in the list is checked, with no count threshold, because each
                 // entry is a real occurrence inside the suggestion.
-                if (!AllowWithinPredictionDiagnosticSet.Contains(diagonostic.Id))
+                if (!AllowWithinPredictionDiagnosticSet.Contains(diagnostic.Id))
                 {
-                    var discardReason = "Filtering the prediction due to " + diagonostic.Id
+                    var discardReason = "Filtering the prediction due to " + diagnostic.Id
                                         + " on prediction text and not in allowlist.";
                     return new CompletionAnalysisResult(completion, discardReason);
                 }
