@@ -90,8 +90,8 @@ namespace GitHub.Evvira
         }
 
         /// <summary>
-        /// Test constructor; the debug flag comes from the argument, so the environment variable
-        /// read below has no effect here.
+        /// Test constructor; the debug flag comes from the argument, not from the environment
+        /// variable.
         /// </summary>
         internal Diagnostics(bool isDebugEnvVarSet, bool isDevEnvExperimentalInstance, bool runningWithLogFlag, AsyncLazy<IEvviraSettings> settings, AsyncLazy<PanicEndpointSubmitter> panicEndpoint, IVsOutputWrapper vsOutputWrapper)
         {
@@ -101,7 +101,6 @@ namespace GitHub.Evvira
             // We use this mechanism so as to avoid always showing a "Evvira..." entry on the VS statusbar.
             _source = new DiagnosticListener(Constants.DefaultDiagnosticName);
 
-            bool.TryParse(Environment.GetEnvironmentVariable("GITHUB_EVVIRA_DEBUG") ?? "false", out bool debugFlag);
             IsEvviraDebugEnvVarSet = isDebugEnvVarSet;
             IsDevEnvExperimentalInstance = isDevEnvExperimentalInstance;
             RunningWithLogFlag = runningWithLogFlag;
@@ -333,12 +332,12 @@ namespace GitHub.Evvira
         {
             return RunningWithLogFlag
                 ? new DisposableActionStopwatch(actionName)
-                : (IDisposable)null;
+                : null;
         }
 
         public void ReportCompletionsResult(IReadOnlyList<Completion> completions)
         {
-            ReportVerboseStatus(() => string.Format($"Completions count='{completions.Count}'"), showInStatusBar: true);
+            ReportVerboseStatus(() => $"Completions count='{completions.Count}'", showInStatusBar: true);
             // Each completion's full text is logged, one entry per completion, only for the debug
             // variable or experimental instance.
             if (IsEvviraDebugEnvVarSet || IsDevEnvExperimentalInstance)

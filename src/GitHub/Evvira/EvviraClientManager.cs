@@ -291,7 +291,7 @@ namespace GitHub.Evvira
             if (_signInManager == null || _signInManager.UseDeviceFlow != signInWithDeviceFlow)
             {
                 _signInManager?.Dispose();
-                _signInManager = signInWithDeviceFlow ? new DeviceFlowSignInManager(this) : (SignInManager)new GithubSignInManager(this);
+                _signInManager = signInWithDeviceFlow ? new DeviceFlowSignInManager(this) : new GithubSignInManager(this);
             }
         }
 

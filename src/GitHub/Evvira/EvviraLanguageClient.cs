@@ -301,13 +301,11 @@ namespace GitHub.Evvira
 
                 // NormalizeName maps .NET member names to the agent's wire names. For example,
                 // CheckStatusAsync becomes checkStatus.
-                var servicetemp = rpc.Attach<IEvviraService>(new JsonRpcProxyOptions()
+                var service = rpc.Attach<IEvviraService>(new JsonRpcProxyOptions()
                 {
                     EventNameTransform = NormalizeName,
                     MethodNameTransform = NormalizeName,
                 });
-
-                var service = servicetemp;
 
                 // SetService unhooks and disposes any earlier proxy before these handlers are
                 // attached to the new one.
@@ -558,12 +556,10 @@ namespace GitHub.Evvira
         {
             try
             {
-                var globalContext = Factory.GlobalContext;
-
                 // Only RemoteInvocationException is handled here; other failures propagate to
                 // OnServerInitializedAsync. A null result sets AuthStatus to null.
                 var result = await service.CheckStatusAsync(GenericParam.Empty);
-                globalContext.AuthStatus = result?.Status;
+                Factory.GlobalContext.AuthStatus = result?.Status;
             }
             catch (RemoteInvocationException e)
             {

@@ -301,7 +301,7 @@ namespace GitHub.Evvira
                     GlobalContext context = _clientManager.GlobalContext;
                     AuthStatusResponse response = await _clientManager.SignOutAsync();
                     // A null response stores a null status, which does not equal OK.
-                    return context.AuthStatus = response?.Status;
+                    context.AuthStatus = response?.Status;
                 }).FileAndForgetForEvvira(nameof(SignOut), null);
             }
         }

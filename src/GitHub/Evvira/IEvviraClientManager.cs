@@ -7,7 +7,6 @@ using Microsoft.VisualStudio.Utilities;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using static System.Collections.Specialized.BitVector32;
 
 namespace GitHub.Evvira
 {

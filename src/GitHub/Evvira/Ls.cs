@@ -30,7 +30,7 @@ public record GenericParam([property: JsonProperty("options")] object Options = 
     /// be altered.
     /// </summary>
     public static readonly GenericParam Empty = new GenericParam();
-};
+}
 
 /// <summary>
 /// Position is left out of the JSON, so only doc and options are sent.

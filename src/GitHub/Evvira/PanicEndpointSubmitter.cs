@@ -108,8 +108,7 @@ namespace GitHub.Evvira
             var telemetry = new Telemetry(channel, timestamp, exceptionData);
             string payload = JsonSerializer.Serialize(telemetry);
             // The response is returned undisposed; the caller owns it and must dispose it.
-            var response = await postToEndpointFunc(payload);
-            return response;
+            return await postToEndpointFunc(payload);
         }
 
         /// <summary>
@@ -123,8 +122,7 @@ namespace GitHub.Evvira
 
             // Transport failures surface as exceptions from this await; a non-success status code
             // does not throw.
-            var response = await http.PostAsync(requestUri, new StringContent(payload, Encoding.UTF8, "application/json"));
-            return response;
+            return await http.PostAsync(requestUri, new StringContent(payload, Encoding.UTF8, "application/json"));
         }
 
         /// <summary>
@@ -144,9 +142,7 @@ namespace GitHub.Evvira
             var osVersion = Environment.OSVersion;
             var version = osVersion.Version;
             // Revision is dropped on purpose; version 10.0.19045.0 yields "10.0.19045".
-            string ver = $"{version.Major}.{version.Minor}.{version.Build}";
-
-            return ver;
+            return $"{version.Major}.{version.Minor}.{version.Build}";
         }
 
         /// <summary>
@@ -168,8 +164,7 @@ namespace GitHub.Evvira
                 byte[] sourceBytes = Encoding.UTF8.GetBytes(physicalAddress);
                 byte[] hashBytes = sha256Hash.ComputeHash(sourceBytes);
                 // Hex without dashes: 32 hash bytes give a 64-character uppercase string.
-                string hash = BitConverter.ToString(hashBytes).Replace("-", "");
-                return hash;
+                return BitConverter.ToString(hashBytes).Replace("-", "");
             }
         }
     }

@@ -99,7 +99,7 @@ namespace GitHub.Evvira
             {
                 value = true;
             }
-            // Scenarios that set nothing return the incoming value, so Deletion never turns a
+            // Scenarios that set nothing return the incoming value, so Backspace never turns a
             // proposal on here.
             return value;
         }

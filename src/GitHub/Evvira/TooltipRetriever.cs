@@ -34,8 +34,7 @@ namespace GitHub.Evvira
             IAsyncCompletionSession asyncSession = _asyncCompletionBroker.GetSession(view);
             if (asyncSession is not null)
             {
-                string description = await TooltipSignatureFromAsyncSession(asyncSession, cancellationToken);
-                return description;
+                return await TooltipSignatureFromAsyncSession(asyncSession, cancellationToken);
             }
 
             // fallback path for legacy completions
@@ -44,8 +43,7 @@ namespace GitHub.Evvira
             // A dismissed legacy session is treated as absent.
             if (session is not null && !session.IsDismissed)
             {
-                string text = await TooltipSignatureFromSession(session, cancellationToken);
-                return text;
+                return await TooltipSignatureFromSession(session, cancellationToken);
             }
 
             return null;
@@ -62,8 +60,7 @@ namespace GitHub.Evvira
                 // logged and yields null.
                 if (tooltipDescription is ContainerElement tooltipContainer)
                 {
-                    string text = await GetDescriptionFromContainer(tooltipContainer, cancellationToken);
-                    return text;
+                    return await GetDescriptionFromContainer(tooltipContainer, cancellationToken);
                 }
                 else
                 {

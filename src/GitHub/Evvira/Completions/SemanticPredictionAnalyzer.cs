@@ -58,7 +58,6 @@ namespace GitHub.Evvira.Completions
             });
 
             var code = position.Snapshot.AsText();
-            var snapshot = position.Snapshot;
 
             // The position can be past the end of the text when the snapshot and its text
             // disagree. Replacing a span there would throw.
@@ -144,7 +143,7 @@ namespace GitHub.Evvira.Completions
                     if (predictionSpan.Contains(diagnostic.Location.SourceSpan))
                     {
                         withinPredictionSpanDiagnostics.Add(diagnostic);
-                    };
+                    }
 
                     // Only the start line of a diagnostic is compared, so one that starts earlier
                     // and extends onto the cursor line is not counted for the line.
