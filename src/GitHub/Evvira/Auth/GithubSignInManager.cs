@@ -214,8 +214,7 @@ namespace GitHub.Evvira.Auth
                 .Where(IsPublicGithubAccount)
                 .DefaultIfEmpty(null);
 
-            var account = accounts.FirstOrDefault();
-            return account;
+            return accounts.FirstOrDefault();
         }
 
         /// <summary>
@@ -283,12 +282,9 @@ namespace GitHub.Evvira.Auth
 
                         ThreadHelper.JoinableTaskFactory.RunAsync(async () =>
                         {
-                            var oldValue = this.ClientManager.GlobalContext;
+                            var globalContext = this.ClientManager.GlobalContext;
                             var signOutResult = await this.ClientManager.SignOutAsync();
-                            // Chained assignment: writes the sign-out status into the captured
-                            // GlobalContext and also returns it.
-                            var newValue = oldValue.AuthStatus = signOutResult?.Status;
-                            return newValue;
+                            globalContext.AuthStatus = signOutResult?.Status;
                         }).FileAndForgetForEvvira("AccountStoreChangedEventHandler");
 
                         break;
